@@ -1189,7 +1189,7 @@ internal class VsToolHost
         // against VS's live state. The rest of this method is the fallback for when there is
         // no VS with the extension loaded.
         if (BridgeClient.TryCall(toolName, toolInput, out var bridged) is
-            BridgeClient.Outcome.Bridged or BridgeClient.Outcome.BridgedRefused)
+            BridgeClient.Outcome.Handled or BridgeClient.Outcome.Failed)
             return bridged;
 
         // A call with a required argument missing is refused before it is dispatched. An
