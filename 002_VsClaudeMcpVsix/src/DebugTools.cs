@@ -199,7 +199,7 @@ internal sealed class DebugTools
                 case "StepOver": dbg.StepOver(WaitForBreakOrEnd: false); break;
                 case "StepInto": dbg.StepInto(WaitForBreakOrEnd: false); break;
                 case "StepOut": dbg.StepOut(WaitForBreakOrEnd: false); break;
-                case "Break": dbg.Break(WaitForBreakOrEnd: false); break;
+                case "Break": dbg.Break(WaitForBreakMode: false); break;
             }
         }
         catch (Exception ex)
@@ -1121,7 +1121,7 @@ internal sealed class DebugTools
         ThreadHelper.ThrowIfNotOnUIThread(nameof(Exceptions));
         var args = ReadArgs(argumentsJson);
         string action = (Trimmed(JsonScanner.Get(args, "action")) ?? "list").ToLowerInvariant();
-        string exception = Trimmed(JsonScanner.Get(args, "exception"));
+        string exception = Trimmed(JsonScanner.Get(args, "type"));
         string group = Trimmed(JsonScanner.Get(args, "group")) ?? ClrExceptionGroup;
 
         var dbg3 = _dte.Debugger as EnvDTE90.Debugger3;
@@ -1157,7 +1157,7 @@ internal sealed class DebugTools
                 return ListBreakWhenThrown(eg);
             case "break":
             case "clear":
-                if (exception == null) return Simple($"exception is required for action '{action}' (e.g. System.InvalidOperationException).");
+                if (exception == null) return Simple($"type is required for action '{action}' (e.g. System.InvalidOperationException).");
                 return SetBreakWhenThrown(eg, exception, enable: action == "break");
             default:
                 return Simple($"Unknown action '{action}'. Use list, break or clear.");
@@ -1268,7 +1268,7 @@ internal sealed class DebugTools
             // The property read must return 0 (S_OK) and hold a true bool; anything else counts as
             // not modal.
             return shell != null
-                && shell.GetProperty((int)__VSSPROPID.VSSPROPID_IsModal, out object value) == 0
+                && shell.GetProperty((int)__VSSPROPID4.VSSPROPID_IsModal, out object value) == 0
                 && value is bool modal && modal;
         }
         catch { return false; }

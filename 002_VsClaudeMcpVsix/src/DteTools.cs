@@ -336,7 +336,7 @@ namespace VsClaudeMcp.Vsix {
 
     private static int CurrentProcessId() {
       // The Process is disposed at once to release its handle; only the id is needed.
-      using (var p = Process.GetCurrentProcess()) return p.Id;
+      using (var p = System.Diagnostics.Process.GetCurrentProcess()) return p.Id;
     }
 
     private sealed class SlnProject {

@@ -189,7 +189,7 @@ namespace VsClaudeMcp.Vsix
                 // This text is appended to the verdict Judge already wrote, so it never replaces
                 // it.
                 result.Verdict += " The first run was the slowest on BOTH sides, which is what a cold start looks"
-                    + " like rather than a property of either build; comparing again with discard_first would drop"
+                    + " like rather than a property of either build; comparing again with skip_first would drop"
                     + " it and may well settle this.";
             }
 

@@ -9,6 +9,7 @@ using System.Xml;
 using EnvDTE;
 using EnvDTE80;
 using Microsoft.ServiceHub.Framework;
+using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio.Shell.ServiceBroker;
@@ -1293,7 +1294,7 @@ namespace VsClaudeMcp.Vsix
         private static int CurrentProcessId()
         {
             // The Process object holds a handle, so it is disposed right after the id is read.
-            using (Process p = Process.GetCurrentProcess())
+            using (System.Diagnostics.Process p = System.Diagnostics.Process.GetCurrentProcess())
             {
                 return p.Id;
             }

@@ -90,7 +90,7 @@ namespace VsClaudeMcp.Vsix
           // on the first call.
           string probe = CallWithTimeout("get_server_info", "{}", timeoutMs: 20000, timedOut: out timedOut);
           // get_server_info returns a JSON document naming the server's binary path.
-          supported = !timedOut && !string.IsNullOrWhiteSpace(probe) && probe.IndexOf("\"binaryPath\"", StringComparison.Ordinal) >= 0;
+          supported = !timedOut && !string.IsNullOrWhiteSpace(probe) && probe.IndexOf("\"serverPath\"", StringComparison.Ordinal) >= 0;
         }
         catch (Exception ex)
         {

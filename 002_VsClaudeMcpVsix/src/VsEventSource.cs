@@ -357,14 +357,14 @@ namespace VsClaudeMcp.Vsix
                 message = "Error List changed (" + count + ", " + visible + " visible).";
             }
 
-            // This is the only entry written here with ephemeral set to true.
+            // This is the only entry written here with coalesce set to true.
             _journal.Append("errorlist", "errorsChanged", message,
                 new Dictionary<string, string>
                 {
                     { "entryCount", total.ToString() },
                     { "visibleCount", visible.ToString() }
                 },
-                ephemeral: true);
+                coalesce: true);
         }
 
         // ----- Teardown ------------------------------------------------------------------------
