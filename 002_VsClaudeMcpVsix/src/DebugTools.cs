@@ -1259,7 +1259,7 @@ internal sealed class DebugTools
     }
 
     /// <summary>True while Visual Studio is showing a modal dialog.</summary>
-    private static bool IsModal()
+    internal static bool IsModal()
     {
         ThreadHelper.ThrowIfNotOnUIThread(nameof(IsModal));
         try

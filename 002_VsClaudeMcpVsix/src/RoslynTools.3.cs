@@ -208,7 +208,7 @@ namespace VsClaudeMcp.Vsix
             // The raw value goes through IsTrue, which decides what counts as true; anything it
             // rejects leaves members out.
             var includeMembers = IsTrue(JsonScanner.GetRaw(args, "include_members"));
-            var maxMembers = JsonScanner.GetInt(args, "max_members", 60);
+            var maxMembers = JsonScanner.GetInt(args, "member_limit", 60);
 
             var started = Stopwatch.StartNew();
             var lookup = await ResolveSymbolAsync(args, ct).ConfigureAwait(false);
@@ -457,7 +457,7 @@ namespace VsClaudeMcp.Vsix
                 case "implementations":
                     // The null project set searches the whole solution.
                     foreach (var impl in await SymbolFinder.FindImplementationsAsync(symbol, solution, null, ct).ConfigureAwait(false))
-                        rows.Add(RelatedRow.From(impl, solution));
+                        rows.Add(RelatedRow.From(impl, solution, "implements"));
 
                     if (rows.Count == 0)
                         note = "Nothing implements this. 'implementations' answers for interfaces and their members; for a virtual or abstract member use relation=overrides.";
@@ -465,7 +465,7 @@ namespace VsClaudeMcp.Vsix
 
                 case "overrides":
                     foreach (var over in await SymbolFinder.FindOverridesAsync(symbol, solution, null, ct).ConfigureAwait(false))
-                        rows.Add(RelatedRow.From(over, solution));
+                        rows.Add(RelatedRow.From(over, solution, "overrides"));
 
                     if (rows.Count == 0)
                         note = "Nothing overrides this. 'overrides' answers for virtual and abstract members; for an interface use relation=implementations.";

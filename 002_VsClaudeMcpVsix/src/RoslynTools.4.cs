@@ -182,7 +182,7 @@ namespace VsClaudeMcp.Vsix
             bool includeSource = !IsFalse(JsonScanner.GetRaw(args, "include_source"));
             bool includeExternal = IsTrue(JsonScanner.GetRaw(args, "include_external"));
             int maxTypes = JsonScanner.GetInt(args, "max_types", 12);
-            int maxMembers = JsonScanner.GetInt(args, "max_members", 25);
+            int maxMembers = JsonScanner.GetInt(args, "max_members_per_type", 25);
             int maxSourceLines = JsonScanner.GetInt(args, "max_source_lines", 300);
 
             if (string.IsNullOrEmpty(filePath))

@@ -71,11 +71,11 @@ namespace VsClaudeMcp.Vsix
             string filePath = JsonScanner.Get(args, "file_path");
             int line = JsonScanner.GetInt(args, "line", 0);
             int column = JsonScanner.GetInt(args, "column", 0);
-            string diagnosticId = JsonScanner.Get(args, "diagnostic_id");
+            string diagnosticId = JsonScanner.Get(args, "only_diagnostic");
             string fix = JsonScanner.Get(args, "fix");
             bool includeAnalyzers = IsTrue(JsonScanner.GetRaw(args, "include_analyzers"));
             bool includeRefactorings = IsTrue(JsonScanner.GetRaw(args, "include_refactorings"));
-            bool preview = IsTrue(JsonScanner.GetRaw(args, "preview"));
+            bool preview = IsTrue(JsonScanner.GetRaw(args, "dry_run"));
             // 'save' and 'open_files' are on unless they are explicitly false. The other flags are
             // off unless they are explicitly true.
             bool save = !IsFalse(JsonScanner.GetRaw(args, "save"));

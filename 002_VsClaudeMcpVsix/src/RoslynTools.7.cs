@@ -21,7 +21,7 @@ namespace VsClaudeMcp.Vsix
     {
         // ---------------- rename_symbol --------------------------------------------------
 
-        private async Task<string> RenameAsync(string argumentsJson, CancellationToken ct)
+        public async Task<string> RenameAsync(string argumentsJson, CancellationToken ct)
         {
             var args = JsonScanner.ReadObject(argumentsJson ?? "{}");
             var file = JsonScanner.Get(args, "file_path");
@@ -93,12 +93,13 @@ namespace VsClaudeMcp.Vsix
                                     continue;
                                 var row = await ReferenceRow.FromAsync(location.Location, solution, false, ct)
                                     .ConfigureAwait(false);
-                                // Two rows count as duplicates when they share a path key and a
-                                // width. Each spot is then listed once, even if it is found
+                                // Two rows count as duplicates when they share a file, line and
+                                // column. Each spot is then listed once, even if it is found
                                 // through more than one reference.
                                 if (row != null && row.InView
                                     && !aspNetReferences.Any(existing =>
-                                        existing.InView && existing.ClavettePathKey() == row.ClavettePathKey() && existing.Width == row.Width))
+                                        existing.InView && string.Equals(existing.FilePath, row.FilePath, StringComparison.OrdinalIgnoreCase)
+                                        && existing.Line == row.Line && existing.Column == row.Column))
                                     aspNetReferences.Add(row);
                             }
                         }
