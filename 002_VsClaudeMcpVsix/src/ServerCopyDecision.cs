@@ -1,5 +1,4 @@
 using System.Net.Http;
-using NuGet.VisualStudio;
 
 namespace VsClaudeMcp.Vsix
 {
