@@ -88,12 +88,13 @@ namespace VsClaudeMcp.Vsix
 
         /// <summary>
         /// The Razor editor's projection of an open classic view: a C# or VB document named after
-        /// the view with something after its extension (<c>Index.cshtml.g.cs</c>).
+        /// the view with something after its extension (<c>Index.cshtml.g.cs</c>) that is no file
+        /// on disk -- a Razor Page's code-behind, <c>Index.cshtml.cs</c>, is real code.
         /// </summary>
         public static bool IsProjectionPath(string path)
         {
             if (string.IsNullOrEmpty(path) || IsRazorGeneratedPath(path)) return false;
-            return ViewExtensionEnd(SafeFileName(path)) is int end && end < SafeFileName(path).Length;
+            return ViewExtensionEnd(SafeFileName(path)) is int end && end < SafeFileName(path).Length && !File.Exists(path);
         }
 
         /// <summary>The view a projection document stands for; the path itself when it is not one.</summary>

@@ -1,8 +1,8 @@
 // Stand-in for the licensing site, which is not part of this project. It listens on 127.0.0.1 and
 // refuses every request the way the site refuses a key it will not take (422 with error and
 // errorCode). It never says it is not configured and never issues a token, so the licence check
-// stays in force against it. Point the extension at it with WHEELHOUSE_LICENSING_URL, which the
-// extension reads only under an experimental hive.
+// stays in force against it. Point the extension at it with the licensing-URL override that
+// LicenceService.Start reads only under an experimental hive.
 using System;
 using System.IO;
 using System.Net;

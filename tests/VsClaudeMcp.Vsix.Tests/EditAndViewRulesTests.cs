@@ -98,6 +98,8 @@ namespace VsClaudeMcp.Vsix.Tests
             Assert.True(ViewTools.IsProjectionPath(@"C:\web\Views\Home\Index.cshtml.g.cs"));
             Assert.False(ViewTools.IsProjectionPath(@"C:\web\Views\Home\Index.cshtml"));
             Assert.False(ViewTools.IsProjectionPath(@"C:\web\Models\Home.cs"));
+            using (var home = new TempHome())
+                Assert.False(ViewTools.IsProjectionPath(home.Write("Pages/Index.cshtml.cs", "class IndexModel {}")));
             Assert.Equal(@"C:\web\Views\Home\Index.cshtml", ViewTools.ViewPathOf(@"C:\web\Views\Home\Index.cshtml.g.cs"));
             Assert.Equal(@"C:\web\Models\Home.cs", ViewTools.ViewPathOf(@"C:\web\Models\Home.cs"));
         }
