@@ -69,7 +69,7 @@ namespace VsClaudeMcp.Vsix
             if (!string.IsNullOrEmpty(settingsPath)) { args.Add("--settings"); args.Add(settingsPath); }
             else args.Add("--strict-mcp-config");
             if (!string.IsNullOrEmpty(resumeSessionId)) args.Add("--resume=" + resumeSessionId);
-            return string.Join(" ", args.Select(Quote));
+            return string.Join(" ", args.Select(ProxyTools.Quote));
         }
 
         /// <summary>
@@ -169,21 +169,6 @@ namespace VsClaudeMcp.Vsix
                 if (!_process.WaitForExit(3000)) _process.Kill();
             }
             catch (Exception ex) when (ex is InvalidOperationException || ex is System.ComponentModel.Win32Exception) { }
-        }
-
-        /// <summary>One argument by the Windows command-line rules, which Process also follows elsewhere.</summary>
-        private static string Quote(string value)
-        {
-            if (value.Length > 0 && value.IndexOfAny(new[] { ' ', '\t', '"' }) < 0) return value;
-            var quoted = new StringBuilder("\"");
-            int backslashes = 0;
-            foreach (char c in value)
-            {
-                if (c == '\\') { backslashes++; continue; }
-                quoted.Append('\\', c == '"' ? backslashes * 2 + 1 : backslashes).Append(c);
-                backslashes = 0;
-            }
-            return quoted.Append('\\', backslashes * 2).Append('"').ToString();
         }
     }
 }

@@ -981,7 +981,7 @@ internal sealed class DebugTools
         w.EndArray();
     }
 
-    private static void WriteStrings(JsonWriter w, string name, IEnumerable<string> values)
+    internal static void WriteStrings(JsonWriter w, string name, IEnumerable<string> values)
     {
         w.Name(name).BeginArray();
         foreach (var s in values) w.Value(s);
@@ -1004,7 +1004,7 @@ internal sealed class DebugTools
             ? value.Substring(1, value.Length - 2)
             : value;
 
-    private static Dictionary<string, string> ReadArgs(string argumentsJson)
+    internal static Dictionary<string, string> ReadArgs(string argumentsJson)
     {
         // Malformed JSON reads as no arguments, so each tool falls back to its defaults or
         // required-argument errors.

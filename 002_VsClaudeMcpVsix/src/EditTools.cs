@@ -364,7 +364,7 @@ namespace VsClaudeMcp.Vsix
         public string NavigateTo(string argumentsJson)
         {
             ThreadHelper.ThrowIfNotOnUIThread(nameof(NavigateTo));
-            var args = ReadArgs(argumentsJson);
+            var args = DebugTools.ReadArgs(argumentsJson);
             string filePath = JsonScanner.Get(args, "file_path");
             int line = JsonScanner.GetInt(args, "line", 0);
             int column = Math.Max(1, JsonScanner.GetInt(args, "column", 1));
@@ -398,7 +398,7 @@ namespace VsClaudeMcp.Vsix
         private string RunEditCommand(string argumentsJson, string command)
         {
             ThreadHelper.ThrowIfNotOnUIThread(nameof(RunEditCommand));
-            string filePath = JsonScanner.Get(ReadArgs(argumentsJson), "file_path");
+            string filePath = JsonScanner.Get(DebugTools.ReadArgs(argumentsJson), "file_path");
             if (string.IsNullOrEmpty(filePath)) return Failure("file_path is required.", null);
             if (!File.Exists(filePath)) return Failure("'" + filePath + "' does not exist.", filePath);
             if (DebugTools.IsModal())
@@ -422,12 +422,6 @@ namespace VsClaudeMcp.Vsix
             {
                 return Failure(command + " failed on '" + filePath + "': " + ex.Message, filePath);
             }
-        }
-
-        private static Dictionary<string, string> ReadArgs(string argumentsJson)
-        {
-            try { return JsonScanner.ReadObject(argumentsJson ?? "{}"); }
-            catch (FormatException) { return new Dictionary<string, string>(); }
         }
 
         private static string Failure(string error, string filePath, bool vsBusy = false)

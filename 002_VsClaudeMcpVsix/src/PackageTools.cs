@@ -117,12 +117,7 @@ namespace VsClaudeMcp.Vsix
         private static string Failure(string error, List<string> directPackages = null)
         {
             var w = new JsonWriter().BeginObject().Prop("success", false).Prop("error", error);
-            if (directPackages != null)
-            {
-                w.Name("directPackages").BeginArray();
-                foreach (string id in directPackages) w.Value(id);
-                w.EndArray();
-            }
+            if (directPackages != null) DebugTools.WriteStrings(w, "directPackages", directPackages);
             return w.Prop("bindingMethod", DteTools.BindingMethod).EndObject().ToString();
         }
     }

@@ -80,7 +80,7 @@ namespace VsClaudeMcp.Vsix
 
         public Task<string> CompareProfilesAsync(string argumentsJson, CancellationToken ct)
         {
-            var args = ReadArgs(argumentsJson);
+            var args = DebugTools.ReadArgs(argumentsJson);
             List<string> before = Paths(JsonScanner.GetRaw(args, "before"));
             List<string> after = Paths(JsonScanner.GetRaw(args, "after"));
             bool skipFirst = JsonScanner.GetRaw(args, "skip_first")?.Trim() == "true";
@@ -152,7 +152,7 @@ namespace VsClaudeMcp.Vsix
 
         public async Task<string> RunProfileAsync(string argumentsJson, CancellationToken ct)
         {
-            var args = ReadArgs(argumentsJson);
+            var args = DebugTools.ReadArgs(argumentsJson);
             string project = JsonScanner.Get(args, "project");
             string executable = JsonScanner.Get(args, "executable");
             int processId = JsonScanner.GetInt(args, "process_id", 0);
@@ -267,10 +267,8 @@ namespace VsClaudeMcp.Vsix
                     if (unique == null) return null;
                     found = _dte.Solution.Item(unique);
                 }
-                string folder = Path.GetDirectoryName(found.FullName);
-                string output = found.ConfigurationManager.ActiveConfiguration.Properties.Item("OutputPath").Value as string;
-                string file = found.Properties.Item("OutputFileName").Value as string;
-                string path = Path.GetFullPath(Path.Combine(folder, output ?? "", file ?? ""));
+                string path = TestTools.OutputOf(found);
+                if (path == null) return null;
                 // A .NET app's apphost sits beside its .dll.
                 string host = Path.ChangeExtension(path, ".exe");
                 return path.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) && File.Exists(host) ? host : path;
@@ -312,12 +310,6 @@ namespace VsClaudeMcp.Vsix
         private static int Ms(double ms) => (int)Math.Round(ms);
 
         private static string Percent(double fraction) => (fraction * 100).ToString("0.#", System.Globalization.CultureInfo.InvariantCulture);
-
-        private static Dictionary<string, string> ReadArgs(string argumentsJson)
-        {
-            try { return JsonScanner.ReadObject(argumentsJson ?? "{}"); }
-            catch (FormatException) { return new Dictionary<string, string>(); }
-        }
 
         private static string Failure(string error) =>
             new JsonWriter().BeginObject().Prop("success", false).Prop("error", error)

@@ -215,7 +215,7 @@ namespace VsClaudeMcp.Vsix
     /// Quotes one argument by the Windows command-line rules: backslashes count literally unless
     /// they precede a quote or the closing quote. Example: a"b\ becomes "a\"b\\".
     /// </summary>
-    private static string Quote(string value)
+    internal static string Quote(string value)
     {
       if (string.IsNullOrEmpty(value)) return "\"\"";
       StringBuilder quoted = new StringBuilder("\"");

@@ -774,7 +774,7 @@ namespace VsClaudeMcp.Vsix
             return matches.ToImmutable();
         }
 
-        private static bool SamePath(string a, string b)
+        internal static bool SamePath(string a, string b)
         {
             string Norm(string p)
             {

@@ -230,12 +230,7 @@ namespace VsClaudeMcp.Vsix
         private static string Failure(string error, List<string> windows)
         {
             var w = new JsonWriter().BeginObject().Prop("success", false).Prop("error", error);
-            if (windows != null)
-            {
-                w.Name("windows").BeginArray();
-                foreach (string t in windows) w.Value(t);
-                w.EndArray();
-            }
+            if (windows != null) DebugTools.WriteStrings(w, "windows", windows);
             return w.Prop("bindingMethod", DteTools.BindingMethod).EndObject().ToString();
         }
 

@@ -74,7 +74,7 @@ namespace VsClaudeMcp.Vsix
 
         public async Task<string> GetErrorListAsync(string argumentsJson, CancellationToken ct)
         {
-            var args = ReadArgs(argumentsJson);
+            var args = DebugTools.ReadArgs(argumentsJson);
             bool summary = JsonScanner.GetRaw(args, "summary")?.Trim() == "true";
             bool includeWarnings = JsonScanner.GetRaw(args, "include_warnings")?.Trim() == "true";
             int limit = JsonScanner.GetInt(args, "limit", 0);
@@ -193,7 +193,7 @@ namespace VsClaudeMcp.Vsix
 
         public async Task<string> SetErrorListFilterAsync(string argumentsJson, CancellationToken ct)
         {
-            var args = ReadArgs(argumentsJson);
+            var args = DebugTools.ReadArgs(argumentsJson);
             if (_errorList == null)
                 throw new ToolUnsupportedException("The Error List service is not available in process.");
 
@@ -242,7 +242,7 @@ namespace VsClaudeMcp.Vsix
 
         public async Task<string> GetOutputAsync(string argumentsJson, CancellationToken ct)
         {
-            var args = ReadArgs(argumentsJson);
+            var args = DebugTools.ReadArgs(argumentsJson);
             string wanted = JsonScanner.Get(args, "pane");
             int tailLines = JsonScanner.GetInt(args, "tail_lines", DefaultTailLines);
             int limit = JsonScanner.GetInt(args, "limit", DefaultOutputLimit);
@@ -261,7 +261,7 @@ namespace VsClaudeMcp.Vsix
                     .Prop("success", false)
                     .Prop("error", panes.Count == 0 ? "The Output window has no panes yet: nothing has written to it this session."
                         : "No Output pane matches '" + wanted + "'. A pane exists only once something has written to it.");
-                WriteStrings(nf, "availablePanes", names);
+                DebugTools.WriteStrings(nf, "availablePanes", names);
                 return nf.Prop("bindingMethod", DteTools.BindingMethod).EndObject().ToString();
             }
 
@@ -285,24 +285,12 @@ namespace VsClaudeMcp.Vsix
                 .Prop("returnedLines", lineCount - from)
                 .Prop("truncated", truncated)
                 .Prop("text", tail);
-            WriteStrings(w, "availablePanes", names);
+            DebugTools.WriteStrings(w, "availablePanes", names);
             return w.Prop("bindingMethod", DteTools.BindingMethod).EndObject().ToString();
         }
 
         private static bool Contains(string name, string part) =>
             name != null && name.IndexOf(part, StringComparison.OrdinalIgnoreCase) >= 0;
 
-        private static void WriteStrings(JsonWriter w, string name, List<string> values)
-        {
-            w.Name(name).BeginArray();
-            foreach (string v in values) w.Value(v);
-            w.EndArray();
-        }
-
-        private static Dictionary<string, string> ReadArgs(string argumentsJson)
-        {
-            try { return JsonScanner.ReadObject(argumentsJson ?? "{}"); }
-            catch (FormatException) { return new Dictionary<string, string>(); }
-        }
     }
 }

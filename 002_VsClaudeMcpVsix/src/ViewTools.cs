@@ -467,7 +467,7 @@ namespace VsClaudeMcp.Vsix
             var clock = Stopwatch.StartNew();
             string fullPath = Path.GetFullPath(filePath);
             Solution solution = _workspace.CurrentSolution;
-            Project core = solution.Projects.FirstOrDefault(p => p.AdditionalDocuments.Any(a => SamePath(a.FilePath, fullPath)));
+            Project core = solution.Projects.FirstOrDefault(p => p.AdditionalDocuments.Any(a => RoslynTools.SamePath(a.FilePath, fullPath)));
             List<ViewDiagnostic> rows;
             string source;
             if (core != null)
@@ -479,7 +479,7 @@ namespace VsClaudeMcp.Vsix
             else
             {
                 source = "razor-editor";
-                ClassicView view = ClassicViews(solution, null, null).FirstOrDefault(v => SamePath(v.Path, fullPath));
+                ClassicView view = ClassicViews(solution, null, null).FirstOrDefault(v => RoslynTools.SamePath(v.Path, fullPath));
                 if (view == null) return Failure("'" + filePath + "' is not a view of any project in the open solution.", filePath);
                 rows = await ClassicViewDiagnosticsAsync(view, ct).ConfigureAwait(false);
                 if (rows == null) return Failure("The view could not be opened in Visual Studio's Razor editor, so it could not be checked.", filePath);
@@ -577,8 +577,8 @@ namespace VsClaudeMcp.Vsix
                 w.EndArray().EndObject();
             }
             w.EndArray();
-            WriteStrings(w, "notInProject", notInProject);
-            WriteStrings(w, "unchecked", notChecked);
+            if (notInProject.Count > 0) DebugTools.WriteStrings(w, "notInProject", notInProject);
+            if (notChecked.Count > 0) DebugTools.WriteStrings(w, "unchecked", notChecked);
             return w.EndObject().ToString();
         }
 
@@ -626,7 +626,7 @@ namespace VsClaudeMcp.Vsix
             try
             {
                 Solution solution = await WaitForProjectionsAsync(new List<string> { view.Path }, ct).ConfigureAwait(false);
-                Document projection = ProjectionDocuments(solution).FirstOrDefault(d => SamePath(ViewPathOf(d.FilePath), view.Path));
+                Document projection = ProjectionDocuments(solution).FirstOrDefault(d => RoslynTools.SamePath(ViewPathOf(d.FilePath), view.Path));
                 if (projection == null) return null;
                 SemanticModel model = await projection.GetSemanticModelAsync(ct).ConfigureAwait(false);
                 SourceText text = await projection.GetTextAsync(ct).ConfigureAwait(false);
@@ -663,21 +663,6 @@ namespace VsClaudeMcp.Vsix
             public ViewText(string path, SourceText text) { Path = path; _text = text; }
             public override string Path { get; }
             public override SourceText GetText(CancellationToken cancellationToken = default) => _text;
-        }
-
-        private static bool SamePath(string a, string b)
-        {
-            if (a == null || b == null) return false;
-            try { return string.Equals(Path.GetFullPath(a), Path.GetFullPath(b), StringComparison.OrdinalIgnoreCase); }
-            catch (ArgumentException) { return string.Equals(a, b, StringComparison.OrdinalIgnoreCase); }
-        }
-
-        private static void WriteStrings(JsonWriter w, string name, List<string> values)
-        {
-            if (values.Count == 0) return;
-            w.Name(name).BeginArray();
-            foreach (string v in values) w.Value(v);
-            w.EndArray();
         }
 
         private static string Failure(string message, string filePath) =>
