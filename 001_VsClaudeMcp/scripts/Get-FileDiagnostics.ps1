@@ -14,7 +14,8 @@ while ($dir -and -not $project) {
 if (-not $project) { Exit-Failure "No project file was found above '$FilePath'." @{ source = 'msbuild' } }
 $started = [Diagnostics.Stopwatch]::StartNew()
 $output = @(& dotnet build $project.FullName -c $Configuration -nologo '-clp:NoSummary' 2>&1 | ForEach-Object { "$_" })
-$items = @(ConvertFrom-BuildOutput $output | Where-Object { $IncludeAllProjectErrors -or [IO.Path]::GetFullPath($_.file) -ieq $full })
+$all = ConvertFrom-BuildOutput $output
+$items = @($all | Where-Object { $IncludeAllProjectErrors -or [IO.Path]::GetFullPath($_.file) -ieq $full })
 $answer = Format-Diagnostics $items -IncludeWarnings:$IncludeWarnings -Limit $Limit -Source 'msbuild'
 $answer.filePath = $FilePath
 $answer.project = $project.BaseName

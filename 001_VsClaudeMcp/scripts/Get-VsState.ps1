@@ -32,7 +32,7 @@ try {
     $summary = if ($ready) { "Ready: solution $([IO.Path]::GetFileName($state.path)) with $($state.projects) project(s). Debugger: $(Get-ModeName $state.mode)." } else { 'Not ready: no solution is open.' }
     Write-Answer ([ordered]@{
         success = $true; ready = $ready; summary = $summary
-        solution = [ordered]@{ open = $state.open; fullyLoaded = $state.open; path = $state.path; projectCount = $state.projects; unloadedProjectCount = 0 }
+        solution = [ordered]@{ open = $state.open; path = $state.path; projectCount = $state.projects }
         debuggerMode = (Get-ModeName $state.mode)
         build = [ordered]@{ state = $state.buildState; failedProjects = $state.failed }
         modalDialogOpen = $false; uiThreadResponsive = $true; bindingMethod = 'powershell'

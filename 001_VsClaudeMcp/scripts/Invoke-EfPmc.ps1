@@ -1,12 +1,18 @@
 # ef_add_migration_pmc and ef_list_migrations_pmc: Add-Migration sent to Visual Studio's Package
-# Manager Console and judged by the migration files that appear; the list reads the Migrations folder.
+# Manager Console and judged by the migration files that appear; the list reads the Migrations folder
+# on disk, without Visual Studio.
 param([Parameter(Mandatory)][ValidateSet('add', 'list')][string]$Operation, [string]$Name, [string]$Project, [string]$StartupProject,
       [string]$Context, [string]$OutputDir, [int]$TimeoutSeconds = 120, [int]$VsProcessId = 0)
 . (Join-Path $PSScriptRoot 'VsCommon.ps1')
 $TimeoutSeconds = [Math]::Min(600, [Math]::Max(5, $TimeoutSeconds))
-$dte = Connect-Vs $VsProcessId
+$dte = $null
+$proj = $null
+if ($Operation -eq 'list') {
+    $file = Find-Project (Find-Solution $null) $Project
+    if ($file) { $proj = [pscustomobject]@{ Name = $file.BaseName; FullName = $file.FullName } }
+} else { $dte = Connect-Vs $VsProcessId }
 try {
-    $proj = Invoke-Vs { @($dte.Solution.Projects | Where-Object { $_.Name -ieq $Project -or $_.UniqueName -ieq $Project }) | Select-Object -First 1 }
+    if ($dte) { $proj = Invoke-Vs { @($dte.Solution.Projects | Where-Object { $_.Name -ieq $Project -or $_.UniqueName -ieq $Project }) | Select-Object -First 1 } }
     if (-not $proj) { Exit-Failure "Project '$Project' not found in the solution." }
     $folder = Join-Path (Split-Path $proj.FullName) $(if ($OutputDir) { $OutputDir } else { 'Migrations' })
     if (Get-ChildItem -LiteralPath (Split-Path $proj.FullName) -Recurse -Filter *.edmx -ErrorAction SilentlyContinue | Select-Object -First 1) { Exit-Failure "$Project uses an EDMX model; migrations are Code-First only." }

@@ -23,7 +23,7 @@ $answer = [ordered]@{ success = $ok; operation = $Operation; target = $target; p
 if ($Operation -eq 'list' -and $ok) {
     $report = ($output -join "`n") | ConvertFrom-Json
     $answer.projects = @(foreach ($p in @($report.projects)) {
-        [ordered]@{ path = $p.path; packages = @(foreach ($f in @($p.frameworks)) { foreach ($pkg in @($f.topLevelPackages)) {
+        [ordered]@{ path = $p.path; packages = @(foreach ($f in @($p.frameworks)) { foreach ($pkg in @(if ($f.PSObject.Properties['topLevelPackages']) { $f.topLevelPackages })) {
             [ordered]@{ framework = $f.framework; id = $pkg.id; requested = $pkg.requestedVersion; resolved = $pkg.resolvedVersion; latest = if ($pkg.PSObject.Properties['latestVersion']) { $pkg.latestVersion } else { $null } } } }) }
     })
 } else {

@@ -10,7 +10,8 @@ $projects = @(Get-ChildItem -LiteralPath (Split-Path $solution) -Recurse -File -
 $assemblies = @(foreach ($p in $projects) {
     Get-ChildItem -LiteralPath (Join-Path (Join-Path $p.DirectoryName 'bin') $Configuration) -Recurse -File -Filter "$($p.BaseName).dll" -ErrorAction SilentlyContinue | Select-Object -First 1 | ForEach-Object { $_.FullName }
 })
-if ($assemblies.Count -eq 0) { Exit-Failure "No built test assembly was found under bin\$Configuration; run run_build first." @{ source = 'vstestConsole' } }
+if ($Project -and $projects.Count -eq 0) { Exit-Failure "No test project named '$Project' was found under $(Split-Path $solution)." @{ source = 'vstestConsole' } }
+if ($assemblies.Count -eq 0) { Exit-Failure "No built test assembly was found under $(Join-Path 'bin' $Configuration); run run_build first." @{ source = 'vstestConsole' } }
 $arguments = @('test') + $assemblies + @('--nologo')
 if ($Filter) { $arguments += @('--filter', $Filter) }
 $output = @(& dotnet @arguments 2>&1 | ForEach-Object { "$_" })

@@ -82,19 +82,25 @@ function Get-ModeName([int]$Mode) {
     switch ($Mode) { 1 { 'design' } 2 { 'break' } 3 { 'run' } default { "unknown($Mode)" } }
 }
 
-# The solution file: the one Visual Studio has open when it is given, else the nearest *.sln at
-# or above the current directory.
+# The solution file: the one Visual Studio has open when it is given, else the nearest *.sln or
+# *.slnx at or above the current directory.
 function Find-Solution($Dte) {
     if ($null -ne $Dte) {
         try { if ($Dte.Solution.IsOpen -and $Dte.Solution.FullName) { return $Dte.Solution.FullName } } catch { }
     }
     $dir = Get-Item -LiteralPath (Get-Location).Path
     while ($null -ne $dir) {
-        $sln = Get-ChildItem -LiteralPath $dir.FullName -Filter *.sln -File -ErrorAction SilentlyContinue | Select-Object -First 1
+        $sln = Get-ChildItem -LiteralPath $dir.FullName -File -ErrorAction SilentlyContinue | Where-Object { $_.Extension -in '.sln', '.slnx' } | Select-Object -First 1
         if ($sln) { return $sln.FullName }
         $dir = $dir.Parent
     }
     return $null
+}
+
+# A project file under the solution's folder, by name or full path.
+function Find-Project([string]$Solution, [string]$Wanted) {
+    if (-not $Solution) { return $null }
+    Get-ChildItem -LiteralPath (Split-Path $Solution) -Recurse -File -Include *.csproj, *.vbproj | Where-Object { $_.BaseName -ieq $Wanted -or $_.FullName -ieq $Wanted } | Select-Object -First 1
 }
 
 function ConvertFrom-B64([string]$Text) {

@@ -85,6 +85,51 @@ public class ScriptTests
     }
 
     [Fact]
+    public void GetFileDiagnostics_BringsBackTheErrorsOfThatFile()
+    {
+        var folder = Directory.CreateTempSubdirectory("fallback-").FullName;
+        try
+        {
+            Directory.CreateDirectory(Path.Combine(folder, "App"));
+            File.WriteAllText(Path.Combine(folder, "App", "App.csproj"), "<Project Sdk=\"Microsoft.NET.Sdk\"><PropertyGroup><TargetFramework>net10.0</TargetFramework></PropertyGroup></Project>");
+            File.WriteAllText(Path.Combine(folder, "App", "A.cs"), "class A\n{\n    int M() { return missing; }\n}\n");
+            File.WriteAllText(Path.Combine(folder, "App", "B.cs"), "class B { int N() { return other; } }\n");
+
+            var file = Path.Combine(folder, "App", "A.cs");
+            var answer = Call("get_file_diagnostics", "{\"file_path\":\"" + file.Replace("\\", "\\\\") + "\"}", folder);
+            var error = Assert.Single(answer["errors"]!.AsArray())!;
+            Assert.Equal("CS0103", (string?)error["code"]);
+            Assert.Equal(3, (int)error["line"]!);
+            Assert.Equal(file, (string?)error["file"]);
+        }
+        finally { Directory.Delete(folder, true); }
+    }
+
+    [Fact]
+    public void NuGetList_CoversASolutionWhoseProjectHasNoPackages()
+    {
+        var folder = Directory.CreateTempSubdirectory("fallback-").FullName;
+        try
+        {
+            foreach (var (name, items) in new[] { ("A", ""), ("B", "<ItemGroup><PackageReference Include=\"Newtonsoft.Json\" Version=\"13.0.3\" /></ItemGroup>") })
+            {
+                Directory.CreateDirectory(Path.Combine(folder, name));
+                File.WriteAllText(Path.Combine(folder, name, name + ".csproj"), "<Project Sdk=\"Microsoft.NET.Sdk\"><PropertyGroup><TargetFramework>net10.0</TargetFramework></PropertyGroup>" + items + "</Project>");
+            }
+            File.WriteAllText(Path.Combine(folder, "Sol.slnx"), "<Solution><Project Path=\"A/A.csproj\" /><Project Path=\"B/B.csproj\" /></Solution>");
+
+            var answer = Call("nuget_list", "{}", folder);
+            Assert.True((bool)answer["success"]!, answer.ToJsonString());
+            var projects = answer["projects"]!.AsArray();
+            Assert.Equal(2, projects.Count);
+            Assert.Empty(projects.Single(p => ((string)p!["path"]!).EndsWith("A.csproj"))!["packages"]!.AsArray());
+            var package = Assert.Single(projects.Single(p => ((string)p!["path"]!).EndsWith("B.csproj"))!["packages"]!.AsArray())!;
+            Assert.Equal("Newtonsoft.Json", (string?)package["id"]);
+        }
+        finally { Directory.Delete(folder, true); }
+    }
+
+    [Fact]
     public void EditRules_MatchOnceReplaceAllRegexAndGuardedLineRanges()
     {
         var exact = Rules("$r = Get-EditResult \"a = 1`nb = 1`n\" '= 1' '= 2'; Write-Answer @{ e = $r.Error }");
