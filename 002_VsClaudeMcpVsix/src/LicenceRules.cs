@@ -32,19 +32,23 @@ namespace VsClaudeMcp.Vsix
             if (parts.Length != 2) return unconfirmed;
             JObject payload;
             byte[] signature;
+            string standing, tokenMachine, expiresText;
             try
             {
                 payload = JObject.Parse(Encoding.UTF8.GetString(FromBase64Url(parts[0])));
                 signature = FromBase64Url(parts[1]);
+                // A field of another JSON type (an object, an array) throws ArgumentException here.
+                standing = (string)payload["standing"];
+                tokenMachine = (string)payload["machine"];
+                expiresText = (string)payload["expires"];
             }
-            catch (Exception ex) when (ex is FormatException || ex is Newtonsoft.Json.JsonException || ex is InvalidCastException)
+            catch (Exception ex) when (ex is FormatException || ex is Newtonsoft.Json.JsonException || ex is InvalidCastException || ex is ArgumentException)
             {
                 return unconfirmed;
             }
 
-            string standing = (string)payload["standing"];
-            if (string.IsNullOrEmpty(machine) || !string.Equals((string)payload["machine"], machine, StringComparison.Ordinal)) return unconfirmed;
-            if (!DateTimeOffset.TryParse((string)payload["expires"], CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out DateTimeOffset expires))
+            if (string.IsNullOrEmpty(machine) || !string.Equals(tokenMachine, machine, StringComparison.Ordinal)) return unconfirmed;
+            if (!DateTimeOffset.TryParse(expiresText, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out DateTimeOffset expires))
                 return unconfirmed;
             bool trial = standing == "trial";
             if (!trial && standing != "licensed") return unconfirmed;

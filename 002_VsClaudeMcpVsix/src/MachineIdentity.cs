@@ -26,7 +26,7 @@ namespace VsClaudeMcp.Vsix
             if (string.IsNullOrWhiteSpace(source))
             {
                 try { if (File.Exists("/etc/machine-id")) source = File.ReadAllText("/etc/machine-id").Trim(); }
-                catch (IOException) { }
+                catch (Exception ex) { BridgeLog.Write("licence: /etc/machine-id unavailable: " + ex.Message); }
             }
             if (string.IsNullOrWhiteSpace(source)) source = Environment.MachineName;
 

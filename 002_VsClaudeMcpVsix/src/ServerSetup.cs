@@ -20,6 +20,8 @@ namespace VsClaudeMcp.Vsix
         public string ServerPath { get; set; }
         /// <summary>The registration in ~/.claude.json was written (it was missing or different).</summary>
         public bool Registered { get; set; }
+        /// <summary>Why ~/.claude.json was left alone: it could not be read. The other steps still ran.</summary>
+        public string RegistrationError { get; set; }
         public GuidanceOutcome? Guidance { get; set; }
         public string GuidancePath { get; set; }
         /// <summary>Why a step failed; the steps before it stand.</summary>
@@ -27,7 +29,7 @@ namespace VsClaudeMcp.Vsix
 
         /// <summary>Something the user should hear about.</summary>
         public bool Noteworthy =>
-            Error != null || Registered
+            Error != null || Registered || RegistrationError != null
             || Decision == ServerCopyDecision.Install || Decision == ServerCopyDecision.Upgrade || Decision == ServerCopyDecision.InstalledIsNewer
             || Guidance == GuidanceOutcome.OrphanMarker;
     }
@@ -82,7 +84,13 @@ When Visual Studio is running, the vs-claude-mcp MCP server serves its tools:
                     Copy(bundled, installed);
                 BridgeLog.Write("setup: server " + result.Decision + " (bundled " + result.BundledVersion + ", installed " + (result.InstalledVersion?.ToString() ?? "none") + ")");
 
-                result.Registered = Register(Path.Combine(home, ".claude.json"), result.ServerPath);
+                string claudeJson = Path.Combine(home, ".claude.json");
+                try { result.Registered = Register(claudeJson, result.ServerPath); }
+                catch (JsonException ex)
+                {
+                    result.RegistrationError = claudeJson + " could not be read, so " + ServerName + " was not registered in it (" + ex.Message + ").";
+                    BridgeLog.Write("setup: " + result.RegistrationError);
+                }
                 result.GuidancePath = Path.Combine(home, ".claude", "CLAUDE.md");
                 result.Guidance = WriteGuidance(result.GuidancePath);
             }

@@ -47,6 +47,7 @@ namespace VsClaudeMcp.Vsix
             if (result.Registered) what += (what.Length > 0 ? " " : "") + "Registered it for Claude Code as '" + ServerSetup.ServerName + "'; restart claude sessions to pick it up.";
             if (result.Guidance == GuidanceOutcome.OrphanMarker)
                 what += (what.Length > 0 ? " " : "") + result.GuidancePath + " has only one of the guidance block's markers, so the block was not updated.";
+            if (result.RegistrationError != null) what += (what.Length > 0 ? " " : "") + result.RegistrationError;
             return what;
         }
     }

@@ -40,18 +40,26 @@ namespace LicenceServer
                 HttpListenerContext context;
                 try { context = _listener.GetContext(); }
                 catch (Exception) { return; }
-                using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8)) reader.ReadToEnd();
-                Interlocked.Increment(ref _requests);
-                bool release = context.Request.Url.AbsolutePath.EndsWith("/release", StringComparison.Ordinal);
-                byte[] body = Encoding.UTF8.GetBytes(release
-                    ? "{\"error\":\"This machine holds no seat to release.\",\"errorCode\":\"no_seat\"}"
-                    : "{\"error\":\"This licence key is not recognised.\",\"errorCode\":\"key_unknown\"}");
-                context.Response.StatusCode = 422;
-                context.Response.ContentType = "application/json";
-                context.Response.ContentLength64 = body.Length;
-                context.Response.OutputStream.Write(body, 0, body.Length);
-                context.Response.Close();
+                // One request that fails (Mono has already answered a bodyless POST with 411 and
+                // closed its response) does not end the stand-in: it goes on refusing the next.
+                try { Refuse(context); }
+                catch (Exception) { }
             }
+        }
+
+        private void Refuse(HttpListenerContext context)
+        {
+            using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8)) reader.ReadToEnd();
+            Interlocked.Increment(ref _requests);
+            bool release = context.Request.Url.AbsolutePath.EndsWith("/release", StringComparison.Ordinal);
+            byte[] body = Encoding.UTF8.GetBytes(release
+                ? "{\"error\":\"This machine holds no seat to release.\",\"errorCode\":\"no_seat\"}"
+                : "{\"error\":\"This licence key is not recognised.\",\"errorCode\":\"key_unknown\"}");
+            context.Response.StatusCode = 422;
+            context.Response.ContentType = "application/json";
+            context.Response.ContentLength64 = body.Length;
+            context.Response.OutputStream.Write(body, 0, body.Length);
+            context.Response.Close();
         }
 
         private static int FreePort()
