@@ -292,6 +292,12 @@ namespace VsClaudeMcp.Vsix
 
             // The text block follows the image blocks.
             imageBlocks.Add(new JObject { ["type"] = "text", ["text"] = content });
+            // The transcript shows the content as sent, with the attachment list appended. It is
+            // not the raw text the user typed. It is raised, and the busy state starts, before the
+            // frame goes out, so a quick reply cannot be handled first; busy ends when a result
+            // frame arrives, in PublishResult.
+            Raise(Entry, new TranscriptEntry(TranscriptKind.User, content));
+            Raise(BusyChanged, true);
             // parent_tool_use_id is written as an explicit null, the same marker
             // IsMainConversation reads as main-conversation traffic.
             Send(new JObject
@@ -305,11 +311,6 @@ namespace VsClaudeMcp.Vsix
             int imageCount = imageBlocks.Count - 1;
             Report("-> user: " + Truncate(content, 120)
                    + (imageCount > 0 ? " [+" + imageCount + " image(s)]" : ""));
-            // The transcript shows the content as sent, with the attachment list appended. It is
-            // not the raw text the user typed.
-            Raise(Entry, new TranscriptEntry(TranscriptKind.User, content));
-            // The busy state starts here and ends when a result frame arrives, in PublishResult.
-            Raise(BusyChanged, true);
         }
 
         // ---- inbound ----------------------------------------------------

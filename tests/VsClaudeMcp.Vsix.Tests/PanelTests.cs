@@ -32,11 +32,11 @@ namespace VsClaudeMcp.Vsix.Tests
             public readonly ConcurrentQueue<bool> Busy = new ConcurrentQueue<bool>();
             public readonly BlockingCollection<SwitchAnswer> Switches = new BlockingCollection<SwitchAnswer>();
 
-            public Conversation(Action<StreamJsonProtocol> subscribe = null, bool signedOut = false)
+            public Conversation(Action<StreamJsonProtocol> subscribe = null, bool signedOut = false, bool stream = true)
             {
                 Environment.SetEnvironmentVariable(ClaudeSession.ExecutableVariable, StandInClaude());
                 Environment.SetEnvironmentVariable("CLAUDE_STUB_SIGNED_OUT", signedOut ? "1" : null);
-                Session = ClaudeSession.Start(Ide.Folder.Root, null, null, streamPartial: true);
+                Session = ClaudeSession.Start(Ide.Folder.Root, null, null, stream);
                 Protocol = new StreamJsonProtocol(Session, new VsMcpServer(() => Ide.Folder.Root, Ide.Registry, null, Ide.Jtf));
                 Protocol.Entry += Entries.Add;
                 Protocol.DraftChanged += d => { if (d != null) Drafts.Enqueue(d); };
@@ -64,6 +64,9 @@ namespace VsClaudeMcp.Vsix.Tests
                 Protocol.EndSession();
                 Protocol.Dispose();
                 Session.Dispose();
+                // The session's file, kept where the CLI keeps it.
+                string kept = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".claude", "projects", SessionHistory.MangleDirectory(Ide.Folder.Root));
+                if (Directory.Exists(kept)) Directory.Delete(kept, true);
                 Ide.Dispose();
                 Environment.SetEnvironmentVariable(ClaudeSession.ExecutableVariable, null);
                 Environment.SetEnvironmentVariable("CLAUDE_STUB_SIGNED_OUT", null);
@@ -76,14 +79,18 @@ namespace VsClaudeMcp.Vsix.Tests
         [Fact]
         public void APrompt_IsAnsweredWithAStreamedDraft_AndEndsTheTurn()
         {
-            using (var c = new Conversation())
+            // The prompt is shown, and busy starts, before it goes out: a reply quicker than the
+            // panel's own handler cannot come first.
+            using (var c = new Conversation(p => p.Entry += e => { if (e.Kind == TranscriptKind.User && e.Text == "hello there") Thread.Sleep(500); }))
             {
+                c.Turn("warm up");
                 var turn = c.Turn("hello there");
                 Assert.Equal("hello there", turn.First(e => e.Kind == TranscriptKind.User).Text);
                 Assert.Equal("HELLO THERE", Said(turn));
                 Assert.Contains(c.Drafts, d => d.StartsWith("HELL", StringComparison.Ordinal));
                 Assert.Equal(TranscriptKind.TurnEnd, turn.Last().Kind);
                 Assert.Equal(new[] { true, false }, c.Busy.Distinct().ToArray());
+                Assert.False(c.Busy.Last());
             }
         }
 
@@ -108,16 +115,29 @@ namespace VsClaudeMcp.Vsix.Tests
         }
 
         [Fact]
-        public void AQuestion_IsAnsweredThroughTheForm()
+        public void AQuestion_IsAnsweredThroughTheForm_OrWithdrawnWhenTheTurnIsInterrupted()
         {
-            using (var c = new Conversation(p => p.QuestionAsked += q =>
+            bool answer = true;
+            var withdrawn = new BlockingCollection<PermissionRequest>();
+            using (var c = new Conversation(p =>
             {
-                Assert.Equal(new[] { "Red", "Blue" }, q.Questions[0].Options.Select(o => o.Label));
-                q.Answer(q.Questions[0], "Blue");
-                q.Submit();
+                p.QuestionAsked += q =>
+                {
+                    Assert.Equal(new[] { "Red", "Blue" }, q.Questions[0].Options.Select(o => o.Label));
+                    if (answer) { q.Answer(q.Questions[0], "Blue"); q.Submit(); }
+                    else p.Interrupt();
+                };
+                p.PermissionCancelled += withdrawn.Add;
             }))
             {
                 Assert.Equal("You chose Blue.", Said(c.Turn("ask Which colour? | Red | Blue")));
+
+                answer = false;
+                Assert.EndsWith("interrupted", c.Turn("ask Which colour? | Red | Blue").Last().Text);
+                Assert.True(withdrawn.TryTake(out PermissionRequest request, TimeSpan.FromSeconds(10)));
+                // What the panel closes its question form by.
+                Assert.NotNull(QuestionRequest.TryCreate(request));
+                Assert.True(request.IsSettled);
             }
         }
 
@@ -157,6 +177,37 @@ namespace VsClaudeMcp.Vsix.Tests
                 Assert.False(ClaudeAuth.CheckAsync(Path.GetTempPath(), CancellationToken.None).Result.LoggedIn);
                 c.Protocol.SendUserMessage("hello");
                 Assert.True(failed.Wait(TimeSpan.FromSeconds(30)));
+            }
+        }
+
+        [Fact]
+        public void Settings_AreKeptInTheirFile_AndTheSessionFollowsStreamReplies()
+        {
+            string path = (string)typeof(PanelSettings).GetField("StatePath", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            string before = File.Exists(path) ? File.ReadAllText(path) : null;
+            bool stream = PanelSettings.StreamReplies, progress = PanelSettings.StatusBarProgress;
+            try
+            {
+                PanelSettings.SetStreamReplies(false);
+                PanelSettings.SetStatusBarProgress(false);
+                Assert.Contains("streamReplies=0", File.ReadAllLines(path));
+                File.AppendAllText(path, "statusBarProgress=1" + Environment.NewLine);
+                PanelSettings.Load();
+                Assert.True(PanelSettings.StatusBarProgress);
+                Assert.False(PanelSettings.StreamReplies);
+
+                using (var c = new Conversation(stream: PanelSettings.StreamReplies))
+                {
+                    Assert.Equal("NOT STREAMED", Said(c.Turn("not streamed")));
+                    Assert.Empty(c.Drafts);
+                }
+            }
+            finally
+            {
+                PanelSettings.SetStreamReplies(stream);
+                PanelSettings.SetStatusBarProgress(progress);
+                if (before == null) File.Delete(path);
+                else File.WriteAllText(path, before);
             }
         }
     }
