@@ -48,6 +48,7 @@ namespace VsClaudeMcp.Contracts
         public JsonWriter Prop(string name, bool value) => Name(name).Raw(value ? "true" : "false");
         public JsonWriter Prop(string name, int value) => Name(name).Value(value);
         public JsonWriter Prop(string name, int? value) => value.HasValue ? Prop(name, value.Value) : Name(name).Null();
+        public JsonWriter Prop(string name, double value) => Name(name).Raw(value.ToString(CultureInfo.InvariantCulture));
 
         public override string ToString() => _sb.ToString();
 

@@ -96,7 +96,7 @@ namespace VsClaudeMcp.Vsix
                     foreach (Replacement r in plan.Replacements) edit.Replace(r.Start, r.Length, r.Text);
                     edit.Apply();
                 }
-                RecordEditedLines(filePath, plan, buffer.CurrentSnapshot.GetText());
+                RecordEditedLines(filePath, plan, before, buffer.CurrentSnapshot.GetText());
 
                 bool saved = Save(filePath);
                 BringToFront(filePath);
@@ -265,8 +265,12 @@ namespace VsClaudeMcp.Vsix
             return text.Substring(from, to - from).TrimEnd('\r', '\n');
         }
 
-        /// <summary>Marks the lines the edit wrote in the editor margin, in the numbering of the text after it.</summary>
-        private static void RecordEditedLines(string filePath, EditPlan plan, string after)
+        /// <summary>
+        /// Marks the lines the edit wrote in the editor margin: each replacement as the lines it took
+        /// out of the text before (so earlier marks below it move by the difference) and the lines it
+        /// wrote, in the numbering of the text after.
+        /// </summary>
+        private static void RecordEditedLines(string filePath, EditPlan plan, string before, string after)
         {
             var hunks = new List<PatchHunk>();
             int delta = 0;
@@ -275,12 +279,15 @@ namespace VsClaudeMcp.Vsix
                 int at = r.Start + delta;
                 delta += r.Text.Length - r.Length;
                 int lines = r.Text.Length == 0 ? 0 : r.Text.TrimEnd('\n').Split('\n').Length;
-                if (lines == 0) continue;
+                int removed = ClaudeEdits.LineCount(before.Substring(r.Start, r.Length));
+                if (lines == 0 && removed == 0) continue;
                 hunks.Add(new PatchHunk
                 {
+                    OldStart = before.Substring(0, r.Start).Count(c => c == '\n') + 1,
+                    OldLines = removed,
                     NewStart = after.Substring(0, Math.Min(at, after.Length)).Count(c => c == '\n') + 1,
                     NewLines = lines,
-                    Lines = Enumerable.Repeat("+", lines).ToList(),
+                    Lines = Enumerable.Repeat("-", removed).Concat(Enumerable.Repeat("+", lines)).ToList(),
                 });
             }
             ClaudeEdits.RecordPatch(filePath, "edit_file", hunks);

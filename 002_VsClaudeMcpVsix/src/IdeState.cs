@@ -35,9 +35,8 @@ namespace VsClaudeMcp.Vsix
 
         public async Task<string> PingAsync(string argumentsJson, CancellationToken ct)
         {
-            IVsSolution solutionService = await _services.GetServiceAsync(typeof(SVsSolution)) as IVsSolution;
-
-            // A timed switch: the only honest test of whether the UI thread is answering.
+            // A timed switch first: the only honest test of whether the UI thread is answering, and
+            // nothing before it may wait on that thread.
             bool responsive;
             using (var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct))
             {
@@ -64,6 +63,7 @@ namespace VsClaudeMcp.Vsix
                     .EndObject().ToString();
             }
 
+            IVsSolution solutionService = await _services.GetServiceAsync(typeof(SVsSolution)) as IVsSolution;
             bool open = false, fullyLoaded = false;
             string path = null;
             int projects = 0, unloaded = 0;

@@ -180,7 +180,8 @@ namespace VsClaudeMcp.Vsix
             string nettrace = Path.Combine(folder, name + ".nettrace");
             string speedscope = Path.Combine(folder, name + ".speedscope.json");
 
-            var arguments = "collect --format speedscope --profile cpu-sampling -o \"" + nettrace + "\"";
+            // The sampling providers by name: dotnet-trace 10 no longer takes the cpu-sampling profile for collect.
+            var arguments = "collect --format speedscope --providers Microsoft-DotNETCore-SampleProfiler,Microsoft-Windows-DotNETRuntime:0x14C14FCCBD:4 -o \"" + nettrace + "\"";
             if (processId > 0) arguments += " -p " + processId + " --duration " + TimeSpan.FromSeconds(duration).ToString(@"dd\:hh\:mm\:ss");
             else arguments += " -- " + (target.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) ? "dotnet \"" + target + "\"" : "\"" + target + "\"");
 
@@ -231,7 +232,7 @@ namespace VsClaudeMcp.Vsix
                 .Prop("methodCount", ranked.Count)
                 .Prop("note", top == null
                     ? "No method of your own earned self time: the run was all framework and runtime work."
-                    : "The heaviest method of your own is " + top.Display + " at " + Percent(top.Fraction) + "% of the run.");
+                    : "The heaviest method of your own is " + top.Display + " at " + Percent(top.Fraction).ToString(System.Globalization.CultureInfo.InvariantCulture) + "% of the run.");
             w.Name("methods").BeginArray();
             foreach (ProfileMethod m in ranked.Take(limit > 0 ? limit : ranked.Count))
             {
@@ -309,7 +310,7 @@ namespace VsClaudeMcp.Vsix
 
         private static int Ms(double ms) => (int)Math.Round(ms);
 
-        private static string Percent(double fraction) => (fraction * 100).ToString("0.#", System.Globalization.CultureInfo.InvariantCulture);
+        private static double Percent(double fraction) => Math.Round(fraction * 100, 1);
 
         private static string Failure(string error) =>
             new JsonWriter().BeginObject().Prop("success", false).Prop("error", error)

@@ -187,8 +187,14 @@ namespace VsClaudeMcp.Vsix
                 return compilation.GetDiagnostics(ct);
             }
 
+            // The project's analyzers and the ones Visual Studio keeps on the solution (its own
+            // code-style analyzers), each once.
             ImmutableArray<DiagnosticAnalyzer> analyzers = project.AnalyzerReferences
+                .Concat(project.Solution.AnalyzerReferences)
+                .Distinct()
                 .SelectMany(r => r.GetAnalyzers(project.Language))
+                .GroupBy(a => a.GetType().FullName)
+                .Select(g => g.First())
                 .ToImmutableArray();
 
             // A project with no analyzer references falls back to plain compilation diagnostics.

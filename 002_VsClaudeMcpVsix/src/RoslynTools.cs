@@ -614,7 +614,7 @@ namespace VsClaudeMcp.Vsix
             else
             {
                 w.Prop("hint", "Call again with fix set to one of the titles below, or its index, to apply it. " +
-                               "Add preview=true to see what it would change first.");
+                               "Add dry_run=true to see what it would change first.");
             }
 
             w.Name("diagnostics").BeginArray();
@@ -672,7 +672,7 @@ namespace VsClaudeMcp.Vsix
             if (!applied && applyError == null)
             {
                 w.Prop("preview", true)
-                    .Prop("hint", "Nothing was changed. Call again without preview to apply this fix.");
+                    .Prop("hint", "Nothing was changed. Call again without dry_run to apply this fix.");
             }
 
             if (applied)

@@ -187,7 +187,7 @@ namespace VsClaudeMcp.Vsix
 
         private static string Save(BitmapSource picture)
         {
-            string folder = Path.Combine(Path.GetTempPath(), "vs-claude-mcp", "screenshots");
+            string folder = Path.Combine(Path.GetTempPath(), "Wheelhouse", "screenshots");
             Directory.CreateDirectory(folder);
             string path = Path.Combine(folder, "vs-" + DateTime.Now.ToString("yyyyMMdd-HHmmss-fff") + ".png");
             var encoder = new PngBitmapEncoder();

@@ -282,7 +282,7 @@ namespace VsClaudeMcp.Vsix
                 .Prop("success", true)
                 .Prop("pane", pane.Name)
                 .Prop("lineCount", lineCount)
-                .Prop("returnedLines", lineCount - from)
+                .Prop("returnedLines", tail.Length == 0 ? 0 : tail.Count(c => c == '\n') + 1)
                 .Prop("truncated", truncated)
                 .Prop("text", tail);
             DebugTools.WriteStrings(w, "availablePanes", names);

@@ -8,9 +8,11 @@ using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Web.Razor;
 using EnvDTE80;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
+using Microsoft.CodeAnalysis.CSharp.Syntax;
 using Microsoft.CodeAnalysis.Diagnostics;
 using Microsoft.CodeAnalysis.FindSymbols;
 using Microsoft.CodeAnalysis.Text;
@@ -18,6 +20,7 @@ using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.ComponentModelHost;
 using Microsoft.VisualStudio.LanguageServices;
 using Microsoft.VisualStudio.Shell.Interop;
+using Microsoft.VisualStudio.TextManager.Interop;
 using Microsoft.VisualStudio.Threading;
 using VsClaudeMcp.Contracts;
 using IAsyncServiceProvider = Microsoft.VisualStudio.Shell.IAsyncServiceProvider;
@@ -473,8 +476,9 @@ namespace VsClaudeMcp.Vsix
             if (core != null)
             {
                 source = "razor-generator";
-                Dictionary<string, List<ViewDiagnostic>> byView = await CoreViewDiagnosticsAsync(core, ct).ConfigureAwait(false);
-                rows = byView.TryGetValue(fullPath, out var found) ? found : new List<ViewDiagnostic>();
+                var check = await CoreViewDiagnosticsAsync(core, ct).ConfigureAwait(false);
+                if (!check.ByView.TryGetValue(fullPath, out rows))
+                    return Failure("'" + filePath + "' was not checked: " + (check.WhyNot ?? NothingMapsBack) + ".", filePath);
             }
             else
             {
@@ -500,7 +504,7 @@ namespace VsClaudeMcp.Vsix
                 .Prop("returnedCount", shown.Count)
                 .Prop("truncated", truncated)
                 .Prop("durationMs", (int)clock.ElapsedMilliseconds)
-                .Prop("bindingMethod", "vsix-inproc");
+                .Prop("bindingMethod", DteTools.BindingMethod);
             w.Name("diagnostics").BeginArray();
             foreach (ViewDiagnostic d in shown) d.Write(w);
             return w.EndArray().EndObject().ToString();
@@ -527,16 +531,19 @@ namespace VsClaudeMcp.Vsix
             foreach (Project core in solution.Projects.Where(p => p.AdditionalDocuments.Any(a => IsRazorPath(a.FilePath))))
             {
                 if (project != null && !NamesProject(core, project)) continue;
-                Dictionary<string, List<ViewDiagnostic>> byView = await CoreViewDiagnosticsAsync(core, ct).ConfigureAwait(false);
+                var check = await CoreViewDiagnosticsAsync(core, ct).ConfigureAwait(false);
                 string root = Path.GetDirectoryName(core.FilePath ?? "") ?? "";
                 string under = string.IsNullOrEmpty(folder) ? root : Path.Combine(root, folder.Replace('/', Path.DirectorySeparatorChar));
+                int missed = 0;
                 foreach (TextDocument view in core.AdditionalDocuments.Where(a => IsRazorPath(a.FilePath)))
                 {
                     if (!view.FilePath.StartsWith(under, StringComparison.OrdinalIgnoreCase)) continue;
-                    if (results.Count >= limit) { notChecked.Add(view.FilePath); continue; }
-                    results.Add(new KeyValuePair<string, List<ViewDiagnostic>>(view.FilePath,
-                        byView.TryGetValue(Path.GetFullPath(view.FilePath), out var found) ? found : new List<ViewDiagnostic>()));
+                    bool mapped = check.ByView.TryGetValue(Path.GetFullPath(view.FilePath), out var found);
+                    if (!mapped) missed++;
+                    if (!mapped || results.Count >= limit) { notChecked.Add(view.FilePath); continue; }
+                    results.Add(new KeyValuePair<string, List<ViewDiagnostic>>(view.FilePath, found));
                 }
+                if (missed > 0) notes.Add(missed + " view(s) of " + core.Name + " were not checked: " + (check.WhyNot ?? NothingMapsBack) + ".");
                 Compilation compilation = await core.GetCompilationAsync(ct).ConfigureAwait(false);
                 int elsewhere = compilation?.GetDiagnostics(ct).Count(d => d.Severity == DiagnosticSeverity.Error
                     && !IsRazorGeneratedPath(d.Location.SourceTree?.FilePath)) ?? 0;
@@ -567,7 +574,7 @@ namespace VsClaudeMcp.Vsix
                 .Prop("errorCount", results.Sum(r => r.Value.Count(d => d.Severity == "error")))
                 .Prop("uncheckedCount", notChecked.Count)
                 .Prop("durationMs", (int)clock.ElapsedMilliseconds)
-                .Prop("bindingMethod", "vsix-inproc");
+                .Prop("bindingMethod", DteTools.BindingMethod);
             if (notes.Count > 0) w.Prop("note", string.Join(" ", notes));
             w.Name("views").BeginArray();
             foreach (var view in results.Where(r => r.Value.Any(d => includeWarnings || d.Severity == "error")))
@@ -582,21 +589,33 @@ namespace VsClaudeMcp.Vsix
             return w.EndObject().ToString();
         }
 
+        private const string NothingMapsBack = "no code the Razor source generator produced maps back to the view";
+
         /// <summary>
         /// An ASP.NET Core project's view diagnostics, keyed by full view path: the Razor generator is
         /// run over the project's live compilation, so its own RZ errors and the C# errors in the code
-        /// it generates both come back at the views' lines.
+        /// it generates both come back at the views' lines. Only the views that generated code maps
+        /// back to are keys: the others were not checked, and WhyNot says why when it is the project's
+        /// generators (none, or one that did not load).
         /// </summary>
-        private static async Task<Dictionary<string, List<ViewDiagnostic>>> CoreViewDiagnosticsAsync(Project project, CancellationToken ct)
+        private static async Task<(Dictionary<string, List<ViewDiagnostic>> ByView, string WhyNot)> CoreViewDiagnosticsAsync(Project project, CancellationToken ct)
         {
             var byView = new Dictionary<string, List<ViewDiagnostic>>(StringComparer.OrdinalIgnoreCase);
             Compilation compilation = await project.GetCompilationAsync(ct).ConfigureAwait(false);
-            if (compilation == null) return byView;
+            if (compilation == null) return (byView, "the project has no compilation");
 
             // The generated trees come out and the generator runs again, so its diagnostics are seen.
             Compilation source = compilation.RemoveSyntaxTrees(compilation.SyntaxTrees.Where(t => IsRazorGeneratedPath(t.FilePath)));
+            var failures = project.AnalyzerReferences.OfType<UnresolvedAnalyzerReference>().Select(r => r.Display + " was not found").ToList();
+            EventHandler<AnalyzerLoadFailureEventArgs> failed = (s, e) => failures.Add(e.Message);
+            var files = project.AnalyzerReferences.OfType<AnalyzerFileReference>().ToList();
+            files.ForEach(f => f.AnalyzerLoadFailed += failed);
             ImmutableArray<ISourceGenerator> generators = project.AnalyzerReferences
                 .SelectMany(r => r.GetGenerators(project.Language)).ToImmutableArray();
+            files.ForEach(f => f.AnalyzerLoadFailed -= failed);
+            string whyNot = failures.Count > 0 ? "a source generator did not load (" + string.Join("; ", failures) + ")"
+                : generators.IsEmpty ? "the project has no Razor source generator" : null;
+            if (generators.IsEmpty) return (byView, whyNot);
             var additional = new List<AdditionalText>();
             foreach (TextDocument doc in project.AdditionalDocuments)
                 additional.Add(new ViewText(doc.FilePath, await doc.GetTextAsync(ct).ConfigureAwait(false)));
@@ -604,6 +623,19 @@ namespace VsClaudeMcp.Vsix
             GeneratorDriver driver = CSharpGeneratorDriver.Create(generators, additional,
                 project.ParseOptions as CSharpParseOptions, project.AnalyzerOptions.AnalyzerConfigOptionsProvider);
             driver.RunGeneratorsAndUpdateCompilation(source, out Compilation generated, out ImmutableArray<Diagnostic> generatorDiagnostics, ct);
+
+            // A view is checked when generated code names it: in its #pragma checksum or a #line.
+            foreach (SyntaxTree tree in generated.SyntaxTrees.Except(source.SyntaxTrees))
+            {
+                IEnumerable<string> named = tree.GetLineMappings(ct).Where(m => !m.IsHidden).Select(m => m.MappedSpan.Path);
+                if (tree.GetRoot(ct).GetFirstDirective(d => d is PragmaChecksumDirectiveTriviaSyntax) is PragmaChecksumDirectiveTriviaSyntax checksum)
+                    named = named.Concat(new[] { checksum.File.ValueText });
+                foreach (string path in named.Where(IsRazorPath))
+                {
+                    try { if (!byView.ContainsKey(Path.GetFullPath(path))) byView[Path.GetFullPath(path)] = new List<ViewDiagnostic>(); }
+                    catch (ArgumentException) { }
+                }
+            }
 
             foreach (Diagnostic d in generatorDiagnostics.Concat(generated.GetDiagnostics(ct)))
             {
@@ -615,22 +647,27 @@ namespace VsClaudeMcp.Vsix
                 if (!byView.TryGetValue(view, out var rows)) byView[view] = rows = new List<ViewDiagnostic>();
                 rows.Add(Row(d, mapped.StartLinePosition.Line + 1, mapped.StartLinePosition.Character + 1));
             }
-            return byView;
+            return (byView, whyNot);
         }
 
-        /// <summary>A classic view's C# diagnostics from its projection, at view lines; null when it could not be opened.</summary>
+        /// <summary>
+        /// A classic view's diagnostics at view lines: Razor's own parse errors in its current text,
+        /// and the C# errors Roslyn finds in its projection. Null when it was not checked: it could
+        /// not be opened (or gave no projection) and its text parsed without errors.
+        /// </summary>
         private async Task<List<ViewDiagnostic>> ClassicViewDiagnosticsAsync(ClassicView view, CancellationToken ct)
         {
             HeldView held = await OpenHiddenAsync(view, ct).ConfigureAwait(false);
-            if (held == null) return null;
+            List<ViewDiagnostic> syntax = RazorSyntaxErrors(view.Path, held != null ? await CurrentTextAsync(held, ct).ConfigureAwait(false) : ReadText(view.Path));
+            if (held == null) return syntax.Count > 0 ? syntax : null;
             try
             {
                 Solution solution = await WaitForProjectionsAsync(new List<string> { view.Path }, ct).ConfigureAwait(false);
                 Document projection = ProjectionDocuments(solution).FirstOrDefault(d => RoslynTools.SamePath(ViewPathOf(d.FilePath), view.Path));
-                if (projection == null) return null;
+                if (projection == null) return syntax.Count > 0 ? syntax : null;
                 SemanticModel model = await projection.GetSemanticModelAsync(ct).ConfigureAwait(false);
                 SourceText text = await projection.GetTextAsync(ct).ConfigureAwait(false);
-                var rows = new List<ViewDiagnostic>();
+                var rows = syntax;
                 foreach (Diagnostic d in model.GetDiagnostics(cancellationToken: ct))
                 {
                     if (d.Severity < DiagnosticSeverity.Warning || !d.Location.IsInSource) continue;
@@ -646,6 +683,53 @@ namespace VsClaudeMcp.Vsix
                 await _jtf.SwitchToMainThreadAsync(ct);
                 Close(held);
             }
+        }
+
+        /// <summary>Razor's own parse errors in a classic view's text, at the view's line and column.</summary>
+        private static List<ViewDiagnostic> RazorSyntaxErrors(string path, string text)
+        {
+            if (text == null) return new List<ViewDiagnostic>();
+            RazorCodeLanguage language = HasExtension(path, ".vbhtml") ? new VBRazorCodeLanguage() : (RazorCodeLanguage)new CSharpRazorCodeLanguage();
+            ParserResults parsed = new RazorTemplateEngine(new RazorEngineHost(language)).ParseTemplate(new StringReader(text));
+            return parsed.ParserErrors.Select(e => new ViewDiagnostic
+            {
+                Id = "Razor",
+                Severity = "error",
+                Message = e.Message,
+                Line = e.Location.LineIndex + 1,
+                Column = e.Location.CharacterIndex + 1,
+            }).ToList();
+        }
+
+        /// <summary>The text the editor holds for a view opened hidden, unsaved edits included; the file's when it cannot be read.</summary>
+        private async Task<string> CurrentTextAsync(HeldView held, CancellationToken ct)
+        {
+            await _jtf.SwitchToMainThreadAsync(ct);
+            IntPtr data = IntPtr.Zero;
+            try
+            {
+                Guid iid = typeof(IVsTextLines).GUID;
+                ErrorHandler.ThrowOnFailure(held.Editor.GetDocData(0, ref iid, out data));
+                var lines = (IVsTextLines)Marshal.GetObjectForIUnknown(data);
+                ErrorHandler.ThrowOnFailure(lines.GetLastLineIndex(out int last, out int end));
+                ErrorHandler.ThrowOnFailure(lines.GetLineText(0, 0, last, end, out string text));
+                return text;
+            }
+            catch (Exception ex)
+            {
+                BridgeLog.Write("views: could not read the editor's text of " + held.Path + ": " + ex.Message);
+                return ReadText(held.Path);
+            }
+            finally
+            {
+                if (data != IntPtr.Zero) Marshal.Release(data);
+            }
+        }
+
+        private static string ReadText(string path)
+        {
+            try { return File.ReadAllText(path); }
+            catch (Exception) { return null; }
         }
 
         private static ViewDiagnostic Row(Diagnostic d, int line, int column) => new ViewDiagnostic
@@ -670,7 +754,7 @@ namespace VsClaudeMcp.Vsix
                 .Prop("success", false)
                 .Prop("error", message)
                 .Prop("filePath", filePath)
-                .Prop("bindingMethod", "vsix-inproc")
+                .Prop("bindingMethod", DteTools.BindingMethod)
                 .EndObject().ToString();
     }
 }

@@ -55,7 +55,7 @@ namespace VsClaudeMcp.Vsix.Tests
         public readonly TempHome Folder = new TempHome();
         public readonly StandInWorkspace Workspace = new StandInWorkspace();
         public readonly EventJournal Journal = new EventJournal();
-        public readonly JoinableTaskFactory Jtf = new JoinableTaskFactory(new JoinableTaskContext());
+        public readonly JoinableTaskFactory Jtf = new JoinableTaskFactory(JoinableTaskContext.CreateNoOpContext());
         public readonly ToolRegistry Registry;
         public readonly string ShopPath, BrokenPath, ViewPath;
 

@@ -32,10 +32,13 @@ namespace VsClaudeMcp.Vsix.Tests
         [Fact]
         public void GetSymbolInfo_DescribesTheSymbolAtAPosition()
         {
-            var answer = _ide.Call("get_symbol_info", new { file_path = _ide.ShopPath, line = 5, column = 18, include_members = true });
+            var answer = _ide.Call("get_symbol_info", new { file_path = _ide.ShopPath, line = 5, column = 18, include_members = true, member_limit = 1 });
             Assert.True((bool)answer["success"], answer.ToString());
-            Assert.Contains("Order", answer.ToString());
-            Assert.Contains("Id", answer.ToString());
+            Assert.Equal("Order", (string)answer["name"]);
+            Assert.Equal("class", (string)answer["kind"]);
+            Assert.Equal(3, (int)answer["memberCount"]);
+            Assert.True((bool)answer["membersTruncated"]);
+            Assert.Equal("public int Id", (string)Assert.Single(answer["members"])["signature"]);
         }
 
         [Fact]
@@ -43,8 +46,8 @@ namespace VsClaudeMcp.Vsix.Tests
         {
             var answer = _ide.Call("find_related_symbols", new { relation = "implementations", symbol = "IOrderRepository" });
             Assert.True((bool)answer["success"], answer.ToString());
-            var row = Assert.Single(answer["symbols"] ?? answer["related"] ?? answer["results"]);
-            Assert.Contains("SqlOrderRepository", row.ToString());
+            var row = Assert.Single(answer["related"]);
+            Assert.Equal("Shop.SqlOrderRepository", (string)row["display"]);
             Assert.Equal("implements", (string)row["relationship"]);
         }
 
@@ -53,7 +56,9 @@ namespace VsClaudeMcp.Vsix.Tests
         {
             var answer = _ide.Call("get_semantic_context", new { file_path = _ide.ShopPath, line = 16, column = 30 });
             Assert.True((bool)answer["success"], answer.ToString());
-            Assert.Contains("IOrderRepository", answer.ToString());
+            Assert.Equal("Run", (string)answer["enclosing"]["name"]);
+            Assert.Contains("Shop.IOrderRepository", answer["types"].Select(t => (string)t["display"]));
+            Assert.Contains("void IOrderRepository.Save(Order order)", answer["calls"].Select(c => (string)c["signature"]));
         }
 
         [Fact]
@@ -78,8 +83,10 @@ namespace VsClaudeMcp.Vsix.Tests
             Assert.Equal(8, (int)error["line"]);
             Assert.Equal(2, _ide.Call("get_file_diagnostics", new { file_path = _ide.BrokenPath, include_warnings = true })["diagnostics"].Count());
 
+            // No Razor source generator here: the view is reported unchecked, never compiling.
             var view = _ide.Call("get_file_diagnostics", new { file_path = _ide.ViewPath });
-            Assert.Equal("razor-generator", (string)view["source"]);
+            Assert.False((bool)view["success"]);
+            Assert.EndsWith("was not checked: the project has no Razor source generator.", (string)view["error"]);
         }
 
         [Fact]
@@ -109,6 +116,23 @@ namespace VsClaudeMcp.Vsix.Tests
 
     public class RegistryTests
     {
+        [Fact]
+        public void GetFileDiagnostics_ReportsAClassicViewsRazorSyntaxErrorAtItsLine()
+        {
+            using (var ide = new Ide())
+            {
+                ide.Folder.Write("Shop/Shop.csproj", "<Project ToolsVersion=\"15.0\" />");
+                string view = ide.Folder.Write("Shop/Views/Home/About.cshtml", "<h1>About</h1>\n@{ var n = 1;\n<p>@n</p>\n");
+                var answer = ide.Call("get_file_diagnostics", new { file_path = view });
+                Assert.Equal("razor-editor", (string)answer["source"]);
+                Assert.False((bool)answer["compiles"]);
+                var error = Assert.Single(answer["diagnostics"]);
+                Assert.Contains("missing a closing \"}\"", (string)error["message"]);
+                Assert.Equal(2, (int)error["line"]);
+                Assert.Equal(2, (int)error["column"]);
+            }
+        }
+
         [Fact]
         public void EventsJobs_ReadTheJournal_AndWaitForTheNextEvent()
         {
