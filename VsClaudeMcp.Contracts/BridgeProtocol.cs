@@ -13,9 +13,6 @@ namespace VsClaudeMcp.Contracts
         /// <summary>The version both sides speak; a caller with another one gets a mismatch reply.</summary>
         internal const int Version = 1;
 
-        // A frame longer than this is taken as a corrupt length, not as a request to allocate it.
-        private const int MaxFrameBytes = 64 * 1024 * 1024;
-
         /// <summary>The pipe the extension inside the Visual Studio with this process id listens on.</summary>
         public static string PipeName(int processId) => "vs-claude-mcp-bridge-" + processId;
 
@@ -33,8 +30,6 @@ namespace VsClaudeMcp.Contracts
                 throw new IOException("The pipe closed inside a frame header.");
 
             int length = header[0] | header[1] << 8 | header[2] << 16 | header[3] << 24;
-            if (length < 0 || length > MaxFrameBytes)
-                throw new IOException("Invalid frame length " + length + ".");
 
             var body = new byte[length];
             if (ReadFully(stream, body) < length)

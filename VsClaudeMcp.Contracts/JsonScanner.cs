@@ -34,7 +34,7 @@ namespace VsClaudeMcp.Contracts
                     Expect(json, ref i, ':');
                     SkipSpace(json, ref i);
                     int valueStart = i;
-                    SkipValue(json, ref i, 0);
+                    SkipValue(json, ref i);
                     // A repeated name keeps its last value.
                     members[key] = json.Substring(valueStart, i - valueStart);
                     SkipSpace(json, ref i);
@@ -78,15 +78,14 @@ namespace VsClaudeMcp.Contracts
                 : fallback;
         }
 
-        private static void SkipValue(string s, ref int i, int depth)
+        private static void SkipValue(string s, ref int i)
         {
-            if (depth > 256) throw new FormatException("JSON nested too deeply.");
             char c = Peek(s, i);
             switch (c)
             {
                 case '"': SkipString(s, ref i); return;
-                case '{': SkipContainer(s, ref i, '}', true, depth); return;
-                case '[': SkipContainer(s, ref i, ']', false, depth); return;
+                case '{': SkipContainer(s, ref i, '}', true); return;
+                case '[': SkipContainer(s, ref i, ']', false); return;
                 case 't': SkipWord(s, ref i, "true"); return;
                 case 'f': SkipWord(s, ref i, "false"); return;
                 case 'n': SkipWord(s, ref i, "null"); return;
@@ -96,7 +95,7 @@ namespace VsClaudeMcp.Contracts
             }
         }
 
-        private static void SkipContainer(string s, ref int i, char close, bool named, int depth)
+        private static void SkipContainer(string s, ref int i, char close, bool named)
         {
             i++;
             SkipSpace(s, ref i);
@@ -111,7 +110,7 @@ namespace VsClaudeMcp.Contracts
                     Expect(s, ref i, ':');
                     SkipSpace(s, ref i);
                 }
-                SkipValue(s, ref i, depth + 1);
+                SkipValue(s, ref i);
                 SkipSpace(s, ref i);
                 char c = Peek(s, i);
                 i++;
@@ -128,7 +127,6 @@ namespace VsClaudeMcp.Contracts
                 if (i >= s.Length) throw Bad(s, i, "the end of a string");
                 char c = s[i++];
                 if (c == '"') return;
-                if (c < 0x20) throw Bad(s, i - 1, "no control character inside a string");
                 if (c != '\\') continue;
                 char e = Peek(s, i);
                 i++;
@@ -146,8 +144,7 @@ namespace VsClaudeMcp.Contracts
         {
             int start = i;
             if (Peek(s, i) == '-') i++;
-            if (Peek(s, i) == '0') i++;
-            else if (!SkipDigits(s, ref i)) throw Bad(s, i, "a digit");
+            if (!SkipDigits(s, ref i)) throw Bad(s, i, "a digit");
             if (Peek(s, i) == '.')
             {
                 i++;

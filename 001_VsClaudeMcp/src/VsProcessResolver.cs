@@ -63,12 +63,8 @@ internal static class VsProcessResolver
     {
         try
         {
-            if (OperatingSystem.IsWindows())
-                return WindowsParentOf(pid);
-            // Linux: the fourth field of /proc/<pid>/stat, after the name in parentheses.
-            var stat = File.ReadAllText($"/proc/{pid}/stat");
-            var fields = stat[(stat.LastIndexOf(')') + 2)..].Split(' ');
-            return int.Parse(fields[1]);
+            // devenv runs on Windows only, so only there are the ancestors worth walking.
+            return OperatingSystem.IsWindows() ? WindowsParentOf(pid) : 0;
         }
         catch (Exception)
         {

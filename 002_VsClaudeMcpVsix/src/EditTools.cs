@@ -99,7 +99,7 @@ namespace VsClaudeMcp.Vsix
                 RecordEditedLines(filePath, plan, before, buffer.CurrentSnapshot.GetText());
 
                 bool saved = Save(filePath);
-                BringToFront(filePath);
+                BringToFront(_services, _dte, filePath);
 
                 var w = new JsonWriter().BeginObject()
                     .Prop("success", saved)
@@ -348,16 +348,16 @@ namespace VsClaudeMcp.Vsix
             }
         }
 
-        /// <summary>Shows a written file without taking focus, as the panel's setting says.</summary>
-        private void BringToFront(string filePath)
+        /// <summary>Shows a file Claude wrote (edit_file's, or the panel's session's) without taking focus, as the panel's setting says.</summary>
+        internal static void BringToFront(IServiceProvider services, DTE2 dte, string filePath)
         {
             ThreadHelper.ThrowIfNotOnUIThread(nameof(BringToFront));
             WrittenFilesPolicy policy = PanelSettings.ShowWrittenFiles;
-            if (policy == WrittenFilesPolicy.Never) return;
+            if (policy == WrittenFilesPolicy.Never || !File.Exists(filePath)) return;
             try
             {
-                if (policy == WrittenFilesPolicy.SolutionOnly && _dte.Solution?.FindProjectItem(filePath) == null) return;
-                VsShellUtilities.OpenDocument(_services, filePath, Guid.Empty, out _, out _, out IVsWindowFrame frame);
+                if (policy == WrittenFilesPolicy.SolutionOnly && dte?.Solution?.FindProjectItem(filePath) == null) return;
+                VsShellUtilities.OpenDocument(services, filePath, Guid.Empty, out _, out _, out IVsWindowFrame frame);
                 frame?.ShowNoActivate();
             }
             catch (Exception ex)

@@ -81,8 +81,8 @@ namespace VsClaudeMcp.Vsix
         public Task<string> CompareProfilesAsync(string argumentsJson, CancellationToken ct)
         {
             var args = DebugTools.ReadArgs(argumentsJson);
-            List<string> before = Paths(JsonScanner.GetRaw(args, "before"));
-            List<string> after = Paths(JsonScanner.GetRaw(args, "after"));
+            List<string> before = ProjectTools.ReadNames(JsonScanner.GetRaw(args, "before"));
+            List<string> after = ProjectTools.ReadNames(JsonScanner.GetRaw(args, "after"));
             bool skipFirst = JsonScanner.GetRaw(args, "skip_first")?.Trim() == "true";
             bool includeFramework = JsonScanner.GetRaw(args, "include_framework")?.Trim() == "true";
             int limit = JsonScanner.GetInt(args, "limit", DefaultChangeLimit);
@@ -109,12 +109,7 @@ namespace VsClaudeMcp.Vsix
             ProfileComparisonResult result = ProfileComparison.Compare(beforeTexts, afterTexts, skipFirst);
             var w = new JsonWriter().BeginObject().Prop("success", result.Error == null);
             if (result.Error != null) w.Prop("error", result.Error);
-            if (unreadable.Count > 0)
-            {
-                w.Name("unreadable").BeginArray();
-                foreach (string u in unreadable) w.Value(u);
-                w.EndArray();
-            }
+            if (unreadable.Count > 0) DebugTools.WriteStrings(w, "unreadable", unreadable);
             if (result.Error == null)
             {
                 List<MethodChange> changes = result.Changes.Where(c => includeFramework || !c.IsFramework).ToList();
@@ -294,18 +289,6 @@ namespace VsClaudeMcp.Vsix
                 candidates.Add(Path.Combine(dir.Trim(), "dotnet-trace"));
             }
             return candidates.FirstOrDefault(File.Exists);
-        }
-
-        /// <summary>One path or a JSON array of them.</summary>
-        private static List<string> Paths(string raw)
-        {
-            var paths = new List<string>();
-            if (string.IsNullOrWhiteSpace(raw)) return paths;
-            var token = Newtonsoft.Json.Linq.JToken.Parse(raw);
-            if (token.Type == Newtonsoft.Json.Linq.JTokenType.String) paths.Add((string)token);
-            else if (token is Newtonsoft.Json.Linq.JArray array)
-                paths.AddRange(array.Where(t => t.Type == Newtonsoft.Json.Linq.JTokenType.String).Select(t => (string)t));
-            return paths.Where(p => !string.IsNullOrWhiteSpace(p)).ToList();
         }
 
         private static int Ms(double ms) => (int)Math.Round(ms);

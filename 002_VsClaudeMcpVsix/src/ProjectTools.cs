@@ -264,7 +264,7 @@ namespace VsClaudeMcp.Vsix
                 .ToList();
         }
 
-        private static void Collect(Project project, List<Project> into)
+        internal static void Collect(Project project, List<Project> into)
         {
             ThreadHelper.ThrowIfNotOnUIThread();
             if (project == null)
@@ -1242,7 +1242,7 @@ namespace VsClaudeMcp.Vsix
         /// <summary>
         /// "properties" may come as a JSON array of names or as a single name.
         /// </summary>
-        private static List<string> ReadNames(string raw)
+        internal static List<string> ReadNames(string raw)
         {
             List<string> names = new List<string>();
             if (string.IsNullOrWhiteSpace(raw))

@@ -253,7 +253,7 @@ namespace VsClaudeMcp.Vsix
             if (includeMembers && type != null)
             {
                 var members = VisibleMembers(type, true).ToList();
-                // A max_members of zero or less shows every member; memberCount still reports the
+                // A member_limit of zero or less shows every member; memberCount still reports the
                 // full number.
                 var shown = maxMembers > 0 && members.Count > maxMembers ? members.GetRange(0, maxMembers) : members;
 

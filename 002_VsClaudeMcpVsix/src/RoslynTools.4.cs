@@ -389,7 +389,7 @@ namespace VsClaudeMcp.Vsix
             // calls.
             var rankedTypes = typeCounts.OrderByDescending(kv => kv.Value).ThenBy(kv => kv.Key.Name, StringComparer.OrdinalIgnoreCase)
                                         .Select(kv => kv.Key).ToList();
-            // A maxTypes of zero or less means no limit, as with max_members.
+            // A maxTypes of zero or less means no limit, as with max_members_per_type.
             var shownTypes = maxTypes > 0 && rankedTypes.Count > maxTypes
                 ? rankedTypes.GetRange(0, maxTypes)
                 : rankedTypes;
@@ -456,7 +456,7 @@ namespace VsClaudeMcp.Vsix
 
             w.Prop("callCount", calleesRanked.Count);
             w.Name("calls").BeginArray();
-            // Calls are not capped by max_members or max_types; every distinct member used is
+            // Calls are not capped by max_members_per_type or max_types; every distinct member used is
             // listed.
             foreach (var callee in calleesRanked)
             {

@@ -32,13 +32,11 @@ namespace VsClaudeMcp.Vsix
         private const uint PrintWindowFullContent = 2;
 
         private readonly JoinableTaskFactory _jtf;
-        private readonly IAsyncServiceProvider _services;
         private readonly DTE2 _dte;
 
         public ScreenshotTools(JoinableTaskFactory jtf, IAsyncServiceProvider services, DTE2 dte)
         {
             _jtf = jtf ?? throw new ArgumentNullException(nameof(jtf));
-            _services = services;
             _dte = dte ?? throw new ArgumentNullException(nameof(dte));
         }
 
@@ -74,7 +72,7 @@ namespace VsClaudeMcp.Vsix
                 foreach (EnvDTE.Process p in _dte.Debugger.DebuggedProcesses) windows.AddRange(TopWindows(p.ProcessID));
                 if (windows.Count == 0) return Failure("No process being debugged shows a window. A console app is better read with get_output.", null);
                 // The frontmost window, which is the dialog the app shows if it shows one.
-                TopWindow pick = title == null ? windows[0] : windows.FirstOrDefault(w => Contains(w.Title, title));
+                TopWindow pick = title == null ? windows[0] : windows.FirstOrDefault(w => ShellTools.Contains(w.Title, title));
                 if (pick == null) return Failure("No window of the app matches '" + title + "'.", windows.Select(w => w.Title).ToList());
                 captured = "app: " + pick.Title;
                 picture = PaintWindow(pick.Handle);
@@ -87,7 +85,7 @@ namespace VsClaudeMcp.Vsix
                 {
                     string caption = w.Caption;
                     captions.Add(caption);
-                    if (match == null && Contains(caption, window)) match = w;
+                    if (match == null && ShellTools.Contains(caption, window)) match = w;
                 }
                 if (match == null) return Failure("No window's caption matches '" + window + "'.", captions.Where(c => !string.IsNullOrEmpty(c)).Distinct().ToList());
                 if (!match.Visible)
@@ -223,9 +221,6 @@ namespace VsClaudeMcp.Vsix
             }, IntPtr.Zero);
             return found;
         }
-
-        private static bool Contains(string text, string part) =>
-            text != null && text.IndexOf(part, StringComparison.OrdinalIgnoreCase) >= 0;
 
         private static string Failure(string error, List<string> windows)
         {

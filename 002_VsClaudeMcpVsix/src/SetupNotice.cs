@@ -17,7 +17,6 @@ namespace VsClaudeMcp.Vsix
             await package.JoinableTaskFactory.SwitchToMainThreadAsync();
             var shell = await package.GetServiceAsync(typeof(SVsShell)) as IVsShell;
             var factory = await package.GetServiceAsync(typeof(SVsInfoBarUIFactory)) as IVsInfoBarUIFactory;
-            await package.JoinableTaskFactory.SwitchToMainThreadAsync();
             if (shell == null || factory == null
                 || ErrorHandler.Failed(shell.GetProperty((int)__VSSPROPID7.VSSPROPID_MainWindowInfoBarHost, out object host))
                 || !(host is IVsInfoBarHost bar))

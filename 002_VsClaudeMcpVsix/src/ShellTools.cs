@@ -28,9 +28,9 @@ namespace VsClaudeMcp.Vsix
         private const int DefaultOutputLimit = 100000;
 
         private readonly DTE2 _dte;
-        private readonly IComponentModel _components;
         private readonly IErrorList _errorList;
         private readonly JoinableTaskFactory _jtf;
+        private readonly object _gate = new object();
 
         // The table's latest entries, as its last EntriesChanged reported them.
         private EntriesChangedEventArgs _lastEntries;
@@ -39,7 +39,6 @@ namespace VsClaudeMcp.Vsix
         public ShellTools(DTE2 dte, IComponentModel components, IErrorList errorList, JoinableTaskFactory jtf)
         {
             _dte = dte ?? throw new ArgumentNullException(nameof(dte));
-            _components = components;
             _errorList = errorList;
             _jtf = jtf ?? throw new ArgumentNullException(nameof(jtf));
         }
@@ -49,7 +48,7 @@ namespace VsClaudeMcp.Vsix
         public void OnEntriesChanged(EntriesChangedEventArgs e)
         {
             TaskCompletionSource<bool> waiting;
-            lock (this)
+            lock (_gate)
             {
                 _lastEntries = e;
                 waiting = _nextEntries;
@@ -88,7 +87,7 @@ namespace VsClaudeMcp.Vsix
             {
                 source = "errorListTable";
                 EntriesChangedEventArgs entries;
-                lock (this) entries = _lastEntries;
+                lock (_gate) entries = _lastEntries;
                 if (entries == null) entries = await table.ForceUpdateAsync();
                 await _jtf.SwitchToMainThreadAsync(ct);
                 var visible = new HashSet<ITableEntryHandle>(entries.FilteredAndSortedEntries);
@@ -209,7 +208,7 @@ namespace VsClaudeMcp.Vsix
 
             var before = flags.Select(f => f.Get()).ToArray();
             Task refiltered;
-            lock (this) refiltered = _nextEntries.Task;
+            lock (_gate) refiltered = _nextEntries.Task;
             bool changed = false;
             for (int i = 0; i < flags.Length; i++)
             {
@@ -289,7 +288,7 @@ namespace VsClaudeMcp.Vsix
             return w.Prop("bindingMethod", DteTools.BindingMethod).EndObject().ToString();
         }
 
-        private static bool Contains(string name, string part) =>
+        internal static bool Contains(string name, string part) =>
             name != null && name.IndexOf(part, StringComparison.OrdinalIgnoreCase) >= 0;
 
     }

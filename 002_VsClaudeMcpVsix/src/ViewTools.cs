@@ -50,20 +50,14 @@ namespace VsClaudeMcp.Vsix
 
         private readonly VisualStudioWorkspace _workspace;
         private readonly IAsyncServiceProvider _services;
-        private readonly IComponentModel _components;
         private readonly JoinableTaskFactory _jtf;
-        private readonly DTE2 _dte;
-        private readonly ProjectTools _projects;
 
         public ViewTools(VisualStudioWorkspace workspace, IAsyncServiceProvider services, IComponentModel components,
             JoinableTaskFactory jtf, DTE2 dte, ProjectTools projects = null)
         {
             _workspace = workspace ?? throw new ArgumentNullException(nameof(workspace));
             _services = services ?? throw new ArgumentNullException(nameof(services));
-            _components = components;
             _jtf = jtf ?? throw new ArgumentNullException(nameof(jtf));
-            _dte = dte ?? throw new ArgumentNullException(nameof(dte));
-            _projects = projects;
         }
 
         // ---------------------------------------------------------------- path rules

@@ -24,27 +24,12 @@ namespace NuGet.VisualStudio.Contracts
 
     public sealed class InstalledPackagesResult
     {
-        public InstalledPackagesResult(InstalledPackageResultStatus status, IReadOnlyCollection<NuGetInstalledPackage> packages)
-        {
-            Status = status;
-            Packages = packages;
-        }
-
         public InstalledPackageResultStatus Status { get; }
         public IReadOnlyCollection<NuGetInstalledPackage> Packages { get; }
     }
 
     public sealed class NuGetInstalledPackage
     {
-        public NuGetInstalledPackage(string id, string requestedRange, string version, string installPath, bool directDependency)
-        {
-            Id = id;
-            RequestedRange = requestedRange;
-            Version = version;
-            InstallPath = installPath;
-            DirectDependency = directDependency;
-        }
-
         public string Id { get; }
         public string RequestedRange { get; }
         public string Version { get; }

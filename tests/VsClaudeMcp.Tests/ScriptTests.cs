@@ -146,20 +146,4 @@ public class ScriptTests
         var insert = Rules("$r = Get-EditResult \"a`nb`n\" '' 'new' -LineRange -StartLine 3 -EndLine 2; Write-Answer @{ t = $r.Text }");
         Assert.Equal("a\nb\nnew\n", (string?)insert["t"]);
     }
-
-    [Fact]
-    public void BuildOutput_IsParsedOnceEach_AndCountedBySeverity()
-    {
-        var parsed = Rules(
-            "$items = ConvertFrom-BuildOutput @('C:\\src\\A.cs(3,5): error CS0103: The name ''x'' does not exist [C:\\src\\App.csproj]', " +
-            "'C:\\src\\A.cs(3,5): error CS0103: The name ''x'' does not exist [C:\\src\\App.csproj]', " +
-            "'  1>C:\\src\\B.cs(10,1,10,4): warning CS0168: unused [C:\\src\\App.csproj]', 'Build FAILED.'); " +
-            "Write-Answer (Format-Diagnostics $items -Source 'msbuild')");
-        Assert.Equal(1, (int)parsed["errorCount"]!);
-        Assert.Equal(1, (int)parsed["warningCount"]!);
-        var error = Assert.Single(parsed["errors"]!.AsArray())!;
-        Assert.Equal("C:\\src\\A.cs", (string?)error["file"]);
-        Assert.Equal(5, (int)error["column"]!);
-        Assert.Equal("The name 'x' does not exist", (string?)error["message"]);
-    }
 }

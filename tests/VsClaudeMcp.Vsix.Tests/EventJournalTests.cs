@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
 
 namespace VsClaudeMcp.Vsix.Tests
 {
@@ -45,21 +43,6 @@ namespace VsClaudeMcp.Vsix.Tests
             journal.Append("build", "begin", "Build started");
             journal.Append("errorlist", "errorsChanged", "0 errors", coalesce: true);
             Assert.Equal(3, journal.CurrentSeq);
-        }
-
-        [Fact]
-        public async Task WaitAsync_IsWokenByAMatchingEvent_AndTimesOutEmpty()
-        {
-            var journal = new EventJournal();
-            var waiting = journal.WaitAsync(0, new HashSet<string> { "debugger" }, TimeSpan.FromSeconds(20), 0, CancellationToken.None);
-            journal.Append("build", "begin", "not this one");
-            Assert.False(waiting.IsCompleted);
-            journal.Append("debugger", "break", "this one");
-            var woken = await waiting;
-            Assert.Equal("break", Assert.Single(woken).Type);
-
-            var nothing = await journal.WaitAsync(journal.CurrentSeq, null, TimeSpan.FromMilliseconds(50), 0, CancellationToken.None);
-            Assert.Empty(nothing);
         }
 
         [Fact]

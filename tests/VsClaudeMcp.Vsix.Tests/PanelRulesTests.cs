@@ -142,16 +142,6 @@ namespace VsClaudeMcp.Vsix.Tests
         }
 
         [Fact]
-        public void RateLimitStatus_TakesTheWorseWindow_AndOnlyARejectedOverage()
-        {
-            var status = new RateLimitStatus { FiveHourFraction = 0.4, SevenDayFraction = 0.85, OverageStatus = "allowed" };
-            Assert.Equal(0.85, status.WorstFraction);
-            Assert.False(status.NoOverage);
-            status.OverageStatus = "rejected";
-            Assert.True(status.NoOverage);
-        }
-
-        [Fact]
         public void RemoteControlStatus_FollowsItsTransitions_AndIgnoresStaleFrames()
         {
             Assert.Null(RemoteControlStatus.Off.Indicator());

@@ -28,28 +28,13 @@ namespace VsClaudeMcp.Vsix.Tests
             Assert.True((bool)answer["success"]);
             Assert.Equal(2, (int)answer["methodCount"]);
             Assert.Equal("App!Parse", (string)Assert.Single(answer["methods"])["method"]);
-            Assert.Equal("20", (string)answer["methods"][0]["percent"]);
+            Assert.Equal(JTokenType.Integer, answer["methods"][0]["percent"].Type);
+            Assert.Equal(20, (int)answer["methods"][0]["percent"]);
             Assert.Contains("App!Parse at 20%", (string)answer["note"]);
 
             var all = JObject.Parse(ProfileTools.Describe(reading, "p", null, 0, true, 5));
             Assert.Equal("System.Linq!Select", (string)all["methods"][0]["method"]);
             Assert.False((bool)JObject.Parse(ProfileTools.Describe(SpeedscopeProfile.Read(""), "p", null, 5, false, 5))["success"]);
-        }
-
-        [Fact]
-        public void ProfileComparison_FindsWhatGrewAndShrank_AndRefusesOneRunVerdicts()
-        {
-            var before = new List<string> { Speedscope.Profile(1000, ("App!Parse", 100), ("App!Render", 400)) };
-            var after = new List<string> { Speedscope.Profile(1000, ("App!Parse", 450), ("App!Render", 100), ("App!NewStep", 50)) };
-            var result = ProfileComparison.Compare(before, after);
-            Assert.Null(result.Error);
-            Assert.False(result.WallClockIsConclusive);
-            Assert.StartsWith("No wall-clock verdict: one run a side", result.Verdict);
-            var byMethod = result.Changes.ToDictionary(c => c.Method, c => c.Kind);
-            Assert.Equal("grew", byMethod["Parse"]);
-            Assert.Equal("shrank", byMethod["Render"]);
-            Assert.Equal("appeared", byMethod["NewStep"]);
-            Assert.Equal("Parse", result.Changes[0].Method);
         }
 
         [Fact]

@@ -143,8 +143,10 @@ namespace VsClaudeMcp.Vsix.Tests
                 Assert.Equal("Build started", (string)events["events"].Single()["summary"]);
                 Assert.Equal(1, (int)events["nextSeq"]);
 
-                var waiting = System.Threading.Tasks.Task.Run(() => ide.Call("wait_for_event", new { after_seq = 1, timeout_seconds = 20 }));
+                var waiting = System.Threading.Tasks.Task.Run(() => ide.Call("wait_for_event", new { after_seq = 1, categories = "debugger", timeout_seconds = 20 }));
                 System.Threading.Thread.Sleep(100);
+                // Only an event of a category it waits for wakes it.
+                ide.Journal.Append("build", "done", "Build succeeded");
                 ide.Journal.Append("debugger", "break", "Breakpoint hit");
                 var woken = waiting.Result;
                 Assert.False((bool)woken["timedOut"]);
@@ -158,12 +160,13 @@ namespace VsClaudeMcp.Vsix.Tests
             using (var ide = new Ide(withViews: false))
             {
                 string before = ide.Folder.Write("before.speedscope.json", Speedscope.Profile(1000, ("App!Parse", 100), ("App!Render", 400)));
-                string after = ide.Folder.Write("after.speedscope.json", Speedscope.Profile(1000, ("App!Parse", 450), ("App!Render", 100)));
+                string after = ide.Folder.Write("after.speedscope.json", Speedscope.Profile(1000, ("App!Parse", 450), ("App!Render", 100), ("App!NewStep", 50)));
                 string missing = Path.Combine(ide.Folder.Root, "missing.speedscope.json");
                 var answer = ide.Call("compare_profiles", new { before = new[] { before, missing }, after });
                 Assert.True((bool)answer["success"], answer.ToString());
                 Assert.Equal("App!Parse", (string)answer["changes"][0]["method"]);
-                Assert.Equal("grew", (string)answer["changes"][0]["kind"]);
+                Assert.Equal(new[] { "grew", "shrank", "appeared" }, answer["changes"].Select(c => (string)c["kind"]));
+                Assert.StartsWith("No wall-clock verdict: one run a side", (string)answer["verdict"]);
                 Assert.StartsWith(missing, (string)answer["unreadable"].Single());
             }
         }
