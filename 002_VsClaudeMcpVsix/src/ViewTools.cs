@@ -626,8 +626,9 @@ namespace VsClaudeMcp.Vsix
                     named = named.Concat(new[] { checksum.File.ValueText });
                 foreach (string path in named.Where(IsRazorPath))
                 {
-                    try { if (!byView.ContainsKey(Path.GetFullPath(path))) byView[Path.GetFullPath(path)] = new List<ViewDiagnostic>(); }
-                    catch (ArgumentException) { }
+                    string view;
+                    try { view = Path.GetFullPath(path); } catch (ArgumentException) { continue; }
+                    if (!byView.ContainsKey(view)) byView[view] = new List<ViewDiagnostic>();
                 }
             }
 
