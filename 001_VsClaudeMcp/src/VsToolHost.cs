@@ -2038,9 +2038,10 @@ internal class VsToolHost
             if (!string.IsNullOrEmpty(outputDir)) args += $" -OutputDir {QuoteForPS(outputDir)}";
             if (timeoutSeconds > 0) args += $" -TimeoutSeconds {timeoutSeconds}";
 
-            // 600000 ms is 10 minutes, which is equal to the upper end of the [5, 600] second
-            // range the catalog gives for timeout_seconds.
-            var output = RunPowerShellScript(script, args, 600000);
+            // 660000 ms is the upper end of the [5, 600] second range the catalog gives for
+            // timeout_seconds plus a minute, so the script's own polling ends, and its verdict
+            // arrives, before the process is stopped.
+            var output = RunPowerShellScript(script, args, 660000);
             return JsonSerializer.Deserialize<object>(output) ?? new { error = "Failed to parse output" };
         }
         catch (Exception ex)

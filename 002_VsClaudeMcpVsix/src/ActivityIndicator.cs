@@ -77,9 +77,15 @@ namespace VsClaudeMcp.Vsix
 
             FontSize = PanelFont.Size;
             PanelFont.Changed += OnFontChanged;
-            // The static font event would otherwise hold this control alive; note it is not
-            // re-subscribed if the control is loaded again.
+            // The static font event would otherwise hold this control alive; a control loaded
+            // again subscribes again (once) and catches up with a change made meanwhile.
             Unloaded += (s, e) => PanelFont.Changed -= OnFontChanged;
+            Loaded += (s, e) =>
+            {
+                PanelFont.Changed -= OnFontChanged;
+                PanelFont.Changed += OnFontChanged;
+                if (FontSize != PanelFont.Size) OnFontChanged(this, EventArgs.Empty);
+            };
 
             Content = border;
         }

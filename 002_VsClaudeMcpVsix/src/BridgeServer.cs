@@ -102,7 +102,8 @@ namespace VsClaudeMcp.Vsix
 
             // Same-user only. A different local account, or a LocalSystem process, is not
             // us - it must not be able to read our tool output or drive our handlers.
-            var owner = WindowsIdentity.GetCurrent().User;
+            SecurityIdentifier owner;
+            using (var identity = WindowsIdentity.GetCurrent()) owner = identity.User;
             // Only the current user's SID gets an allow rule, so no other account is granted
             // access; CreateNewInstance lets the same user open further instances up to the limit.
             security.AddAccessRule(new PipeAccessRule(

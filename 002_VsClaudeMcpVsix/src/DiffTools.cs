@@ -74,10 +74,10 @@ namespace VsClaudeMcp.Vsix {
       try {
         var dir = Path.Combine(Path.GetTempPath(), "vs-claude-mcp-diff");
         Directory.CreateDirectory(dir);
-        // The staged name depends only on the file name, so two files with the same name in
-        // different folders share one staged file and the later call overwrites the earlier.
+        // A fresh name per call, so two reviews of files that share a name never share a staged
+        // file; the extension stays last for the viewer.
         proposedPath = Path.Combine(
-          dir, Path.GetFileNameWithoutExtension(filePath) + ".proposed" + Path.GetExtension(filePath));
+          dir, Path.GetFileNameWithoutExtension(filePath) + "." + Guid.NewGuid().ToString("N") + ".proposed" + Path.GetExtension(filePath));
         File.WriteAllText(proposedPath, proposed);
       } catch (Exception e) {
         return Failure("Could not stage the proposed content: " + e.Message);
@@ -159,6 +159,9 @@ namespace VsClaudeMcp.Vsix {
           .Prop("note", edited
             ? "The reviewed content differs from what was proposed: the user edited it. " +
               "Apply reviewedContent, not your original proposal."
+            : !closed
+            ? "The wait was cancelled while the window was still open; the review has not ended. " +
+              "Confirm with the user before applying."
             : "The window was closed with the proposal unchanged. Closing is not approval " +
               "on its own -- confirm with the user before applying.");
       } else {

@@ -478,8 +478,9 @@ namespace VsClaudeMcp.Vsix
             string disk;
             try
             {
-                disk = File.ReadAllText(_document.FilePath, Encoding.UTF8);
-                // A file that did not read cleanly as UTF-8 cannot be compared;
+                // Read in the encoding the editor loaded it with, so a non-UTF-8 file compares too.
+                disk = File.ReadAllText(_document.FilePath, _document.Encoding ?? Encoding.UTF8);
+                // A file that did not read cleanly in that encoding cannot be compared;
                 // it counts as matching when the buffer has no unsaved changes.
                 if (disk.IndexOf('\uFFFD') >= 0) return !_document.IsDirty;
                 return string.Equals(disk, _document.TextBuffer.CurrentSnapshot.GetText(), StringComparison.Ordinal);

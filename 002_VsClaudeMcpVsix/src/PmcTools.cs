@@ -880,7 +880,8 @@ namespace VsClaudeMcp.Vsix
             }
             if (r.ErrorSource != null) w.Prop("errorDetection", r.ErrorSource);
             w.Prop("durationMs", r.DurationMs);
-            if (r.TimedOut)
+            // A caller that writes success itself writes its own note too, so the key is not doubled.
+            if (r.TimedOut && includeSuccess)
                 w.Prop("note", "The command has not finished; it is still running in the Package Manager Console. The output so far is above.");
         }
 

@@ -128,11 +128,11 @@ namespace VsClaudeMcp.Vsix
       }
 
       bool timedOut;
-      string reply = CallWithTimeout(toolName, argumentsJson, DefaultTimeoutMs, out timedOut);
+      string reply = CallWithTimeout(toolName, argumentsJson, DefaultTimeoutMs, out timedOut, ct);
       return reply;
     }
 
-    private string CallWithTimeout(string toolName, string argumentsJson, int timeoutMs, out bool timedOut)
+    private string CallWithTimeout(string toolName, string argumentsJson, int timeoutMs, out bool timedOut, CancellationToken ct = default(CancellationToken))
     {
       timedOut = false;
 
@@ -172,8 +172,12 @@ namespace VsClaudeMcp.Vsix
         Task<string> outReader = process.StandardOutput.ReadToEndAsync();
         Task<string> errReader = process.StandardError.ReadToEndAsync();
 
-        // Output is collected by the readers started above while this thread waits.
-        bool exited = process.WaitForExit(timeoutMs);
+        // Output is collected by the readers started above while this thread waits; a cancelled
+        // caller ends the child instead of leaving it to run.
+        bool exited;
+        using (ct.Register(() => { try { process.Kill(); } catch { } }))
+          exited = process.WaitForExit(timeoutMs);
+        ct.ThrowIfCancellationRequested();
 
         if (!exited)
         {

@@ -334,7 +334,8 @@ namespace VsClaudeMcp.Vsix
                     {
                         if (symbol == null) continue;
 
-                        bool fromSource = symbol.Locations.Any(l => l.IsInSource);
+                        // An array has no location of its own: its element type says where it is from.
+                        bool fromSource = ((symbol as IArrayTypeSymbol)?.ElementType ?? symbol).Locations.Any(l => l.IsInSource);
                         if (!fromSource && !includeExternal)
                         {
                             // Each skipped node is counted once for the symbol and once for its

@@ -321,6 +321,8 @@ namespace VsClaudeMcp.Vsix
         private sealed class FixCandidate
         {
             public CodeAction Action;
+            /// <summary>The solution the action was offered on, which its change is measured against.</summary>
+            public Solution Solution;
             public string Title;
             /// <summary>
             /// Holds either "codefix" or "refactoring".

@@ -168,10 +168,11 @@ namespace VsClaudeMcp.Vsix
                     {
                         await provider.RegisterCodeFixesAsync(context).ConfigureAwait(false);
                     }
-                    catch (OperationCanceledException)
+                    catch (OperationCanceledException) when (ct.IsCancellationRequested)
                     {
-                        // Cancellation is rethrown before the general catch so a cancelled request
-                        // is never mistaken for one provider failing.
+                        // The caller's cancellation is rethrown before the general catch so a
+                        // cancelled request is never mistaken for one provider failing; a provider
+                        // that cancels on its own is that one provider failing.
                         throw;
                     }
                     catch (Exception ex)
@@ -195,6 +196,7 @@ namespace VsClaudeMcp.Vsix
                             plan.Candidates.Add(new FixCandidate
                             {
                                 Action = action,
+                                Solution = solution,
                                 Title = action.Title,
                                 Kind = "fix",
                                 Provider = provider.GetType().Name,
@@ -293,6 +295,7 @@ namespace VsClaudeMcp.Vsix
                         plan.Candidates.Add(new FixCandidate
                         {
                             Action = action,
+                            Solution = solution,
                             Title = action.Title,
                             Kind = "refactoring",
                             Provider = provider.GetType().Name,
@@ -381,7 +384,7 @@ namespace VsClaudeMcp.Vsix
                 // the operation is inspected.
                 change.Operations = await candidate.Action.GetOperationsAsync(ct).ConfigureAwait(false);
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                 throw;
             }
@@ -404,9 +407,9 @@ namespace VsClaudeMcp.Vsix
             }
             change.ChangedSolution = apply.ChangedSolution;
 
-            // The diff is taken against the workspace's current solution, not the snapshot the fix
-            // was planned on, so edits made since planning can show up in the change.
-            Solution before = _workspace.CurrentSolution;
+            // The diff is taken against the snapshot the fix was planned on, so edits made since
+            // planning do not show up in the change.
+            Solution before = candidate.Solution;
             foreach (ProjectChanges projectChange in apply.ChangedSolution.GetChanges(before).GetProjectChanges())
             {
                 ct.ThrowIfCancellationRequested();

@@ -19,6 +19,9 @@ namespace VsClaudeMcp.Vsix
     internal sealed class SignInView : UserControl
     {
         private SignInProcess _signIn;
+        // Moves on whenever the panel does (a new attempt, Cancel, Back, Not now), so an auth
+        // probe that finishes afterwards knows its answer is stale.
+        private int _generation;
         private SessionResume _resume;
         private string _workingDirectory;
 
@@ -243,8 +246,14 @@ namespace VsClaudeMcp.Vsix
                 return;
             }
 
-            // Do not trust the exit code alone: confirm against the auth probe.
+            // Do not trust the exit code alone: confirm against the auth probe. An answer that
+            // arrives after the panel moved on is dropped.
+            int generation = _generation;
             AuthStatus status = await ClaudeAuth.CheckAsync(_workingDirectory, System.Threading.CancellationToken.None);
+            if (generation != _generation)
+            {
+                return;
+            }
             if (status != null && status.LoggedIn)
             {
                 // Hide clears the panel but not _resume; it is copied first so the handler
@@ -304,6 +313,7 @@ namespace VsClaudeMcp.Vsix
         /// </summary>
         private void CancelSignIn()
         {
+            _generation++;
             var signIn = _signIn;
             _signIn = null;
             if (signIn != null)

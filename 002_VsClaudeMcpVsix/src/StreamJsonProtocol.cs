@@ -69,6 +69,9 @@ namespace VsClaudeMcp.Vsix
         // A prompt handed over before the initialize reply is queued and sent
         // when the reply arrives.
         private QueuedPrompt _queuedUserMessage;
+        // Held while a prompt checks _initialized and queues itself, and while the pump sets it,
+        // so a prompt is never queued after the pump has taken the queue.
+        private readonly object _promptGate = new object();
         /// <summary>
         /// Set only by a successful initialize acknowledgement. An error reply leaves it false, so
         /// every later prompt is queued.
@@ -227,13 +230,16 @@ namespace VsClaudeMcp.Vsix
         {
             // A prompt written before the initialize reply is held back and
             // sent once the reply arrives.
-            if (!_initialized)
+            lock (_promptGate)
             {
-                // Overwrites any prompt already queued, so only the latest one is sent when
-                // initialize is acknowledged.
-                _queuedUserMessage = new QueuedPrompt { Text = text, Attachments = attachments };
-                Report("(prompt queued until initialize is acknowledged)");
-                return;
+                if (!_initialized)
+                {
+                    // Overwrites any prompt already queued, so only the latest one is sent when
+                    // initialize is acknowledged.
+                    _queuedUserMessage = new QueuedPrompt { Text = text, Attachments = attachments };
+                    Report("(prompt queued until initialize is acknowledged)");
+                    return;
+                }
             }
             WriteUserMessage(text, attachments);
         }
@@ -1462,7 +1468,7 @@ namespace VsClaudeMcp.Vsix
                     Report("<- initialize FAILED: " + (response["error"]?.ToString()));
                     return;
                 }
-                _initialized = true;
+                lock (_promptGate) _initialized = true;
                 Report("<- initialize ok -- MCP server 'vs-claude-mcp' is registered.");
                 // Commands, account, options and the initial permission mode are published from
                 // the same payload, inside PublishModels.

@@ -71,6 +71,7 @@ namespace VsClaudeMcp.Vsix
                 // A null run still counts toward summary.Runs, so every named test is marked as
                 // not run in it.
                 if (run == null) continue;
+                var inRun = new Dictionary<string, string>(StringComparer.Ordinal);
                 foreach (var outcome in run)
                 {
                     // Nameless outcomes cannot be matched across runs and are left out of every
@@ -85,8 +86,26 @@ namespace VsClaudeMcp.Vsix
                         order.Add(outcome.Name);
                     }
 
-                    // Counts reports, not distinct runs; a name reported twice in one run is
-                    // counted twice here.
+                    // A name reported again in one run (a data-driven test's rows) counts once for
+                    // that run: the rows' times add up, and a failed row fails the run.
+                    string earlier;
+                    if (inRun.TryGetValue(outcome.Name, out earlier))
+                    {
+                        var samples = durations[outcome.Name];
+                        samples[samples.Count - 1] += outcome.DurationMs;
+                        if (outcome.Outcome != "failed" || earlier == "failed") continue;
+                        inRun[outcome.Name] = "failed";
+                        reliability.Failed++;
+                        switch (earlier)
+                        {
+                            case "passed": reliability.Passed--; break;
+                            case "skipped": reliability.Skipped--; break;
+                            default: reliability.NotRun--; break;
+                        }
+                        continue;
+                    }
+                    inRun[outcome.Name] = outcome.Outcome;
+
                     reliability.Runs++;
                     switch (outcome.Outcome)
                     {

@@ -57,6 +57,9 @@ namespace VsClaudeMcp.Vsix
         private readonly List<string> _plain = new List<string>();
         // Raw entries behind the rows, so a font change can re-render everything these reference.
         private readonly List<TranscriptEntry> _retained = new List<TranscriptEntry>();
+        // The row each retained entry was drawn into (its run's host for a tool row; null when it
+        // drew none), so Trim lets an entry go with its row.
+        private readonly Dictionary<TranscriptEntry, UIElement> _rowOf = new Dictionary<TranscriptEntry, UIElement>();
         // The tools in the current turn, each as its own group so a turn split by prose folds as
         // separate runs instead of one run that swallows the prose between them.
         private readonly List<ToolRun> _turnRuns = new List<ToolRun>();
@@ -208,8 +211,15 @@ namespace VsClaudeMcp.Vsix
             FontSize = PanelFont.Size;
             PanelFont.Changed += OnFontChanged;
             // The handler is removed on Unload so that the static PanelFont event does not keep a
-            // closed view alive.
+            // closed view alive, and added back (once) when the view is loaded again, catching up
+            // with a change made meanwhile.
             Unloaded += (s, e) => PanelFont.Changed -= OnFontChanged;
+            Loaded += (s, e) =>
+            {
+                PanelFont.Changed -= OnFontChanged;
+                PanelFont.Changed += OnFontChanged;
+                if (FontSize != PanelFont.Size) OnFontChanged(this, EventArgs.Empty);
+            };
         }
 
         private void OnFontChanged(object sender, EventArgs e)
@@ -303,6 +313,7 @@ namespace VsClaudeMcp.Vsix
             {
                 // A turn that splits on prose yields several runs, and EndTurn folds each of them.
                 EnsureRun().Add(entry, Render(entry));
+                _rowOf[entry] = _openRun.Host;
             }
             else
             {
@@ -311,6 +322,7 @@ namespace VsClaudeMcp.Vsix
                 CloseRun();
                 var rendered = Render(entry);
                 if (rendered != null) _entries.Children.Add(rendered);
+                _rowOf[entry] = rendered;
             }
 
             // Trim runs after Remember and the _retained append, so all three lists are cut back
@@ -380,6 +392,7 @@ namespace VsClaudeMcp.Vsix
             _draft = null;
             _plain.Clear();
             _retained.Clear();
+            _rowOf.Clear();
             _bubbles.Clear();
             _turnRuns.Clear();
             _openRun = null;
@@ -437,7 +450,15 @@ namespace VsClaudeMcp.Vsix
                 if (element != null) _bubbles.Remove(element);
             }
             while (_plain.Count > MaxEntries) _plain.RemoveAt(0);
-            while (_retained.Count > MaxEntries) _retained.RemoveAt(0);
+            // The retained entries are cut to the rows still shown (an entry that drew no row goes
+            // with the rows before it), so a rebuild shows what is shown now.
+            while (_retained.Count > 0)
+            {
+                var row = _rowOf[_retained[0]];
+                if (row != null && _entries.Children.Contains(row)) break;
+                _rowOf.Remove(_retained[0]);
+                _retained.RemoveAt(0);
+            }
         }
 
         // -- Navigation ------------------------------------------------------------

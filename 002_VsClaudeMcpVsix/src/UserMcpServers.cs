@@ -194,7 +194,7 @@ namespace VsClaudeMcp.Vsix
                 // coarse form.
                 if (clean) return new JObject { ["serverCommand"] = line };
             }
-            else if (!string.IsNullOrEmpty(url) && !HasVariable(url))
+            else if (string.IsNullOrEmpty(command) && !string.IsNullOrEmpty(url) && !HasVariable(url))
             {
                 return new JObject { ["serverUrl"] = url };
             }

@@ -71,5 +71,30 @@ namespace VsClaudeMcp.Vsix.Tests
                 Environment.SetEnvironmentVariable("VS_CLAUDE_MCP_EXE", null);
             }
         }
+
+        [Fact]
+        public void AProxiedCall_EndsWhenItsCallerCancels()
+        {
+            using (var home = new TempHome())
+            {
+                // A server that answers the probe and then takes a minute over any tool.
+                string exe = home.Write("slow-server", "#!/bin/sh\ncat >/dev/null\n[ \"$2\" = get_server_info ] && echo '{\"serverPath\":\"slow\"}' && exit 0\nexec sleep 60\n");
+                System.Diagnostics.Process.Start("chmod", "+x " + exe).WaitForExit();
+                Environment.SetEnvironmentVariable("VS_CLAUDE_MCP_EXE", exe);
+                try
+                {
+                    var cancel = new System.Threading.CancellationTokenSource();
+                    Task<string> call = ProxyTools.Locate().CallAsync("run_build", "{}", cancel.Token);
+                    Assert.False(call.Wait(TimeSpan.FromSeconds(3)));
+                    cancel.Cancel();
+                    var thrown = Assert.Throws<AggregateException>(() => call.Wait(TimeSpan.FromSeconds(10)));
+                    Assert.IsAssignableFrom<OperationCanceledException>(thrown.InnerException);
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("VS_CLAUDE_MCP_EXE", null);
+                }
+            }
+        }
     }
 }

@@ -22,6 +22,7 @@ namespace VsClaudeMcp.Vsix.Tests
                 home.Write("sln/.mcp.json", @"{""mcpServers"":{
                     ""db"":{""command"":""db-server"",""args"":[""--port"",""5432""]},
                     ""docs"":{""url"":""https://docs.example.invalid/${TOKEN}""},
+                    ""tunnel"":{""command"":""${HOME}/tunnel"",""url"":""https://tunnel.example.invalid/mcp""},
                     ""approved"":{""command"":""ok-server""}}}");
                 home.Write("sln/.claude/settings.local.json", @"{""enabledMcpjsonServers"":[""approved""]}");
 
@@ -37,9 +38,11 @@ namespace VsClaudeMcp.Vsix.Tests
                     Assert.Contains("{\"serverCommand\":[\"db-server\",\"--port\",\"5432\"]}", texts);
                     // A url with a substitution cannot be pinned: the name is denied instead.
                     Assert.Contains("{\"serverName\":\"docs\"}", texts);
+                    // So is a command with one: its url says nothing of what the command starts.
+                    Assert.Contains("{\"serverName\":\"tunnel\"}", texts);
                     Assert.DoesNotContain(texts, t => t.Contains("ok-server") || t.Contains("github") || t.Contains("example.invalid/mcp"));
 
-                    Assert.Equal(new[] { "db", "docs" }, heldBack.Select(h => h.Name).OrderBy(n => n));
+                    Assert.Equal(new[] { "db", "docs", "tunnel" }, heldBack.Select(h => h.Name).OrderBy(n => n));
                     Assert.Equal("db-server --port 5432", heldBack.Single(h => h.Name == "db").Runs);
                     Assert.Contains("'db'", Assert.Single(notes));
                 }
@@ -164,12 +167,14 @@ namespace VsClaudeMcp.Vsix.Tests
             TestOutcome T(string name, string outcome, int ms) => new TestOutcome { Name = name, Outcome = outcome, DurationMs = ms };
             var summary = TestRepeats.Summarise(new List<IList<TestOutcome>>
             {
-                new List<TestOutcome> { T("A", "passed", 10), T("B", "passed", 5), T("C", "failed", 1) },
-                new List<TestOutcome> { T("A", "failed", 30), T("B", "passed", 7), T("C", "failed", 1) },
-                new List<TestOutcome> { T("A", "passed", 20), T("C", "failed", 1) },
+                new List<TestOutcome> { T("A", "passed", 10), T("B", "passed", 5), T("C", "failed", 1), T("D", "passed", 1), T("D", "passed", 1) },
+                new List<TestOutcome> { T("A", "failed", 30), T("B", "passed", 7), T("C", "failed", 1), T("D", "passed", 1), T("D", "passed", 1) },
+                new List<TestOutcome> { T("A", "passed", 20), T("C", "failed", 1), T("D", "passed", 1), T("D", "passed", 1) },
             });
-            Assert.Equal(3, summary.TotalTests);
-            Assert.Equal(0, summary.AlwaysPassed);
+            Assert.Equal(4, summary.TotalTests);
+            // D's two data rows count once per run.
+            Assert.Equal(1, summary.AlwaysPassed);
+            Assert.Equal("passed every time", summary.All.Single(r => r.Name == "D").Verdict);
             Assert.Equal(1, summary.AlwaysFailed);
             Assert.Equal(new[] { "A", "B" }, summary.Flaky.Select(f => f.Name));
             var a = summary.Flaky[0];
