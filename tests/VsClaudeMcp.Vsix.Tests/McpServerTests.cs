@@ -16,7 +16,7 @@ namespace VsClaudeMcp.Vsix.Tests
             string configuration = net48.Parent.Name;
             DirectoryInfo root = net48;
             while (!File.Exists(Path.Combine(root.FullName, "VsClaudeMcp.sln"))) root = root.Parent;
-            string bin = Path.Combine(root.FullName, "001_VsClaudeMcp", "bin", configuration, "net10.0");
+            string bin = Path.Combine(root.FullName, "VsClaudeMcp", "bin", configuration, "net10.0");
             string exe = Path.Combine(bin, "VsClaudeMcp.exe");
             return File.Exists(exe) ? exe : Path.Combine(bin, "VsClaudeMcp");
         }
