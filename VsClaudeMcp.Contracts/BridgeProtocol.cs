@@ -11,7 +11,7 @@ namespace VsClaudeMcp.Contracts
     public static class BridgeProtocol
     {
         /// <summary>The version both sides speak; a caller with another one gets a mismatch reply.</summary>
-        internal const int Version = 1;
+        public const int Version = 1;
 
         /// <summary>The pipe the extension inside the Visual Studio with this process id listens on.</summary>
         public static string PipeName(int processId) => "vs-claude-mcp-bridge-" + processId;

@@ -12,9 +12,9 @@ namespace VsClaudeMcp;
 /// EnvDTE / IVsShellDebugger / IVsEditorAdaptersFactoryService are reachable),
 /// but Claude Code can only spawn an <i>external</i> MCP server. Thus:
 ///
-///   Claude Code --stdio--> McpServer.exe --named pipe--> LocalToolHost --EnvDTE--> devenv.exe
+///   Claude Code --stdio--> VsClaudeMcp.exe --named pipe--> BridgeServer --EnvDTE--> devenv.exe
 ///
-/// McpServer.exe forwards every incoming <c>tools/call</c> to the pipe whose
+/// VsClaudeMcp.exe forwards every incoming <c>tools/call</c> to the pipe whose
 /// name embeds the resolved hosting devenv PID. The bridge executes immediately
 /// on its service thread and replies; there is no queue, no drain poll, and no
 /// background threads.
@@ -128,8 +128,8 @@ static class BridgeClient
                 payload = new
                 {
                     success = false,
-                    error = response.Error ?? $"VS bridge protocol mismatch.",
-                    protocolVersion = 1,
+                    error = response.Error ?? "VS bridge protocol mismatch.",
+                    protocolVersion = BridgeProtocol.Version,
                     hint = "Reinstall vs-claude-mcp so the server and the VS extension come from the same build.",
                 };
                 return Outcome.Failed;
@@ -162,7 +162,7 @@ static class BridgeClient
                         success = false,
                         error = $"The VS extension ran {toolName} but returned a malformed response " +
                                 $"({ex.Message}). This is a bug in the tool; the extension is otherwise fine.",
-                        availableAuths = "vsix-inproc",
+                        bindingMethod = "vsix-inproc",
                     };
                     return Outcome.Failed;
                 }
@@ -174,7 +174,7 @@ static class BridgeClient
             {
                 success = false,
                 error = response.Error ?? "The VS bridge reported an unspecified failure.",
-                availableAuths = "vsix-inproc",
+                bindingMethod = "vsix-inproc",
             };
             return Outcome.Failed;
         }
@@ -200,7 +200,7 @@ static class BridgeClient
             {
                 connected = false,
                 reason = "Could not resolve the hosting devenv.exe process id.",
-                protocolVersion = 1,
+                protocolVersion = BridgeProtocol.Version,
             };
         }
 
@@ -212,7 +212,7 @@ static class BridgeClient
             ? (object)new
               {
                   connected = true,
-                  protocolVersion = 1,
+                  protocolVersion = BridgeProtocol.Version,
                   pipeName = BridgeProtocol.PipeName(pid),
                   bridgeInfo = payload
               }
@@ -222,7 +222,7 @@ static class BridgeClient
                   reason = outcome == Outcome.Failed
                       ? "The VS extension answered but reported a problem; see the error below."
                       : "No in-process bridge is listening. Tools are being served by the PowerShell path.",
-                  protocolVersion = 1,
+                  protocolVersion = BridgeProtocol.Version,
                   pipeName = BridgeProtocol.PipeName(pid),
                   ranBefore = _everConnected,
                   error = outcome == Outcome.Failed ? payload : null,
