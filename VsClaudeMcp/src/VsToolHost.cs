@@ -1304,7 +1304,7 @@ internal class VsToolHost
             {
                 success = false,
                 error = "rename_symbol needs the in-process VS extension (Wheelhouse), which is not currently answering. There is no PowerShell fallback for semantic rename. Check get_server_info's 'bridge' section for status.",
-                @unsupported = true
+                unsupported = true
             },
             // Semantic replacements for grepping. These need Roslyn and are served by the
             // extension only -- there is no honest PowerShell path for "what implements this
@@ -1324,13 +1324,13 @@ internal class VsToolHost
             {
                 success = false,
                 error = "show_diff needs the in-process VS extension (Wheelhouse), which is not currently answering. VS's diff viewer cannot be driven from outside devenv.exe. Check get_server_info's 'bridge' section for status.",
-                @unsupported = true
+                unsupported = true
             },
             "show_bridge_window" => new
             {
                 success = false,
                 error = "show_bridge_window needs the in-process VS extension (Wheelhouse), which is not currently answering. Check get_server_info's 'bridge' section for status.",
-                @unsupported = true
+                unsupported = true
             },
             // A picture of VS cannot be taken from outside it: finding and painting a window is
             // the extension's job, and the script cannot do either for another process.
@@ -1340,25 +1340,25 @@ internal class VsToolHost
             {
                 success = false,
                 error = "wait_for_event needs the in-process VS extension (Wheelhouse), which is not currently answering. VS events cannot be subscribed to from outside devenv.exe. Check get_server_info's 'bridge' section for status.",
-                @unsupported = true
+                unsupported = true
             },
             "get_events" => new
             {
                 success = false,
                 error = "get_events needs the in-process VS extension (Wheelhouse), which is not currently answering. Check get_server_info's 'bridge' section for status.",
-                @unsupported = true
+                unsupported = true
             },
             "set_error_list_filter" => new
             {
                 success = false,
                 error = "set_error_list_filter needs the in-process VS extension (Wheelhouse), which is not currently answering. The Error List window cannot be driven from outside devenv.exe. Check get_server_info's 'bridge' section for status.",
-                @unsupported = true
+                unsupported = true
             },
             "get_output" => new
             {
                 success = false,
                 error = "get_output needs the in-process VS extension (Wheelhouse), which is not currently answering. Output panes cannot be read from outside devenv.exe. Without the extension, have the app log to a file and read that instead. Check get_server_info's 'bridge' section for status.",
-                @unsupported = true
+                unsupported = true
             },
             _ => new
             {
@@ -1382,7 +1382,7 @@ internal class VsToolHost
             success = false,
             error = $"{toolName} needs the in-process VS extension (Wheelhouse), which is not currently answering. {why} " +
                     "vs_ping says why the extension is not answering.",
-            @unsupported = true
+            unsupported = true
         };
 
     /// <summary>The required arguments of <paramref name="toolName"/>, as the catalog declares them, that the input lacks.</summary>
@@ -1597,8 +1597,8 @@ internal class VsToolHost
             if (includeOutputTail) scriptArgs += " -IncludeOutputTail";
             if (limit > 0) scriptArgs += $" -Limit {limit}";
 
-            // 300000 ms is 5 minutes, in place of the 30-second default.
-            var output = RunPowerShellScript(script, scriptArgs, 300000);
+            // 5 minutes, in place of the 30-second default.
+            var output = RunPowerShellScript(script, scriptArgs, BuildScriptTimeoutMs);
             return JsonSerializer.Deserialize<object>(output) ?? new { error = "Failed to parse build output" };
         }
         catch (Exception ex)
@@ -1642,11 +1642,11 @@ internal class VsToolHost
             var regex = input.TryGetProperty("regex", out var regProp) && regProp.ValueKind == JsonValueKind.True;
             // Base64, because PowerShell and cmd.exe treat quotes, backticks, braces, @, |, &
             // and newlines as syntax. An empty string is simply not passed.
-            var oldB64 = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(oldString));
+            var oldB64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(oldString));
             // Encoding "Hi" gives "SGk=", and an empty string gives "". An empty new_string,
             // meaning delete, therefore sends no -NewStringB64 at all, so for the script an absent
             // value and an empty one must mean the same.
-            var newB64 = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(newString));
+            var newB64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(newString));
 
             var script = GetScriptPath("Edit-File.ps1");
             var args = $"-FilePath {QuoteForPS(filePath)}";
@@ -1670,10 +1670,10 @@ internal class VsToolHost
             {
                 var value = OptionalString(input, name);
                 if (!string.IsNullOrEmpty(value))
-                    args += $" {psName} {Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(value))}";
+                    args += $" {psName} {Convert.ToBase64String(Encoding.UTF8.GetBytes(value))}";
             }
-            // 120000 ms is 2 minutes, allowing for a dialog-retry window inside the script.
-            var output = RunPowerShellScript(script, args, 120000);
+            // 2 minutes, allowing for a dialog-retry window inside the script.
+            var output = RunPowerShellScript(script, args, EditScriptTimeoutMs);
             return JsonSerializer.Deserialize<object>(output) ?? new { error = "Failed to parse edit_file output" };
         }
         catch (Exception ex)
@@ -1775,8 +1775,8 @@ internal class VsToolHost
                 args += $" -Project {QuoteForPS(project)}";
             var timeout = OptionalInt(input, "timeout_seconds");
             // timeout_seconds becomes milliseconds (45 → 45000). Absent, zero or negative gives
-            // 600000 ms, which is 10 minutes.
-            var output = RunPowerShellScript(script, args, timeout.HasValue && timeout.Value > 0 ? timeout.Value * 1000 : 600000);
+            // 10 minutes.
+            var output = RunPowerShellScript(script, args, timeout.HasValue && timeout.Value > 0 ? timeout.Value * 1000 : TestScriptTimeoutMs);
             return JsonSerializer.Deserialize<object>(output) ?? new { error = "Failed to parse run_test output" };
         }
         catch (Exception ex)
@@ -1852,8 +1852,8 @@ internal class VsToolHost
             if (allErrors) args += " -IncludeAllProjectErrors";
             if (includeWarnings) args += " -IncludeWarnings";
             if (limit > 0) args += $" -Limit {limit}";
-            // 300000 ms is 5 minutes; a scoped MSBuild can still take minutes on a cold project.
-            var output = RunPowerShellScript(script, args, 300000);
+            // 5 minutes; a scoped MSBuild can still take minutes on a cold project.
+            var output = RunPowerShellScript(script, args, FileDiagnosticsTimeoutMs);
             return JsonSerializer.Deserialize<object>(output) ?? new { error = "Failed to parse output" };
         }
         catch (Exception ex)
@@ -1967,8 +1967,7 @@ internal class VsToolHost
             if (!string.IsNullOrEmpty(project)) args += $" -Project {QuoteForPS(project)}";
             if (outdated) args += " -Outdated";
 
-            // 300000 ms is 5 minutes.
-            var output = RunPowerShellScript(script, args, 300000);
+            var output = RunPowerShellScript(script, args, NuGetTimeoutMs);
             return JsonSerializer.Deserialize<object>(output) ?? new { error = "Failed to parse output" };
         }
         catch (Exception ex)
@@ -2003,9 +2002,8 @@ internal class VsToolHost
             if (!string.IsNullOrEmpty(configuration)) args += $" -Configuration {QuoteForPS(configuration)}";
             if (noBuild) args += " -NoBuild";
 
-            // 300000 ms is 5 minutes, since dotnet ef builds the project first unless no_build is
-            // set.
-            var output = RunPowerShellScript(script, args, 300000);
+            // 5 minutes, since dotnet ef builds the project first unless no_build is set.
+            var output = RunPowerShellScript(script, args, EfCliTimeoutMs);
             return JsonSerializer.Deserialize<object>(output) ?? new { error = "Failed to parse output" };
         }
         catch (Exception ex)
@@ -2038,10 +2036,7 @@ internal class VsToolHost
             if (!string.IsNullOrEmpty(outputDir)) args += $" -OutputDir {QuoteForPS(outputDir)}";
             if (timeoutSeconds > 0) args += $" -TimeoutSeconds {timeoutSeconds}";
 
-            // 660000 ms is the upper end of the [5, 600] second range the catalog gives for
-            // timeout_seconds plus a minute, so the script's own polling ends, and its verdict
-            // arrives, before the process is stopped.
-            var output = RunPowerShellScript(script, args, 660000);
+            var output = RunPowerShellScript(script, args, EfPmcTimeoutMs);
             return JsonSerializer.Deserialize<object>(output) ?? new { error = "Failed to parse output" };
         }
         catch (Exception ex)
@@ -2063,8 +2058,8 @@ internal class VsToolHost
             var serverPath = Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "VsClaudeMcp.exe");
             // The assembly version can differ from fileVersion and productVersion, which come from
             // the file on disk.
-            var nameAssembly = System.Reflection.Assembly.GetExecutingAssembly().GetName();
-            var assemblyVersion = nameAssembly.Version?.ToString();
+            var assemblyName = Assembly.GetExecutingAssembly().GetName();
+            var assemblyVersion = assemblyName.Version?.ToString();
 
             // Scripts-dir: walk up from the base directory, as GetScriptPath does.
             string? scriptsDir = null;
@@ -2137,8 +2132,8 @@ internal class VsToolHost
                 logExists = File.Exists(logPath),
                 processId = Environment.ProcessId,
                 hostingVsPid = VsProcessResolver.GetHostingVsPid(),
-                runtime = System.Runtime.InteropServices.RuntimeInformation.FrameworkDescription,
-                operatingSystem = System.Runtime.InteropServices.RuntimeInformation.OSDescription,
+                runtime = RuntimeInformation.FrameworkDescription,
+                operatingSystem = RuntimeInformation.OSDescription,
                 baseDirectory = AppContext.BaseDirectory,
                 // Whether an extension bridge is discoverable -- see BridgeClient.Describe.
                 bridge = BridgeClient.Describe()
@@ -2250,7 +2245,7 @@ internal class VsToolHost
             if (!string.IsNullOrEmpty(project)) args += $" -Project {QuoteForPS(project)}";
             if (!string.IsNullOrEmpty(configuration)) args += $" -Configuration {QuoteForPS(configuration)}";
 
-            // 60000 ms is one minute, since Debug.Start may build before the debugger starts.
+            // One minute, since Debug.Start may build before the debugger starts.
             var output = RunPowerShellScript(script, args, DebugSessionTimeoutMs);
             return JsonSerializer.Deserialize<object>(output) ?? new { error = "Failed to parse output" };
         }
@@ -2397,7 +2392,10 @@ internal class VsToolHost
     private const int FileDiagnosticsTimeoutMs = 300000;  // MSBuild can be slow even for single file
     private const int NuGetTimeoutMs = 300000;  // dotnet CLI calls usually complete fast but can be slow on cold cache
     private const int EfCliTimeoutMs = 300000;
-    private const int EfPmcTimeoutMs = 600000;  // PMC is slow on first load, migrations on real projects can take minutes
+    // The upper end of the [5, 600] second range the catalog gives ef_add_migration_pmc's
+    // timeout_seconds, plus a minute, so the script's own polling ends, and its verdict arrives,
+    // before the process is stopped.
+    private const int EfPmcTimeoutMs = 660000;  // PMC is slow on first load, migrations on real projects can take minutes
     private const int DebugSessionTimeoutMs = 60000;  // Debug.Start triggers a build implicitly
     // Beyond Wait-ForBreak.ps1's own 300s cap, so a long wait is not killed from the C# side first.
     private const int WaitForBreakTimeoutMs = 360000;
