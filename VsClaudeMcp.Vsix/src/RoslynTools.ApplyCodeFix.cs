@@ -10,7 +10,7 @@ namespace VsClaudeMcp.Vsix
     // Roslyn-backed code-intelligence tools. These read the live VS workspace.
     internal sealed partial class RoslynTools
     {
-        // ─────────────────────────────────── find_symbol_relationships
+        // ─────────────────────────────────── find_related_symbols
 
         private sealed partial class RelatedRow
         {

@@ -325,9 +325,9 @@ namespace VsClaudeMcp.Vsix
             public Solution Solution;
             public string Title;
             /// <summary>
-            /// Holds either "codefix" or "refactoring".
+            /// Holds either "fix" or "refactoring".
             /// </summary>
-            public string Kind;          // codefix | refactoring
+            public string Kind;          // fix | refactoring
             public string Provider;
             public string EquivalenceKey;
             public List<string> DiagnosticIds = new List<string>();
@@ -465,7 +465,7 @@ namespace VsClaudeMcp.Vsix
             public bool IsDeclaration;
             public bool InView;
 
-            public static async System.Threading.Tasks.Task<ReferenceRow> FromAsync(
+            public static async Task<ReferenceRow> FromAsync(
                 Location location, Solution solution, bool isDeclaration, CancellationToken ct)
             {
                 // References in Razor views live in generated code; only those that map back to a view are kept.

@@ -22,7 +22,7 @@ namespace VsClaudeMcp.Vsix
     /// </summary>
     internal sealed partial class RoslynTools
     {
-        /* ===================== find_derived_types ===================== */
+        /* ===================== find_related_symbols: derived_types ===================== */
 
         /// <summary>
         /// Every type that <i>actually</i> derives from <paramref name="symbol"/>,
@@ -72,7 +72,7 @@ namespace VsClaudeMcp.Vsix
             return rows.Count == 0 ? "Nothing derives from '" + type.Name + "'." : null;
         }
 
-        /* ===================== find_callees ===================== */
+        /* ===================== find_related_symbols: callees ===================== */
 
         /// <summary>
         /// What the symbol itself <i>uses</i>, which is what you read when
@@ -408,13 +408,13 @@ namespace VsClaudeMcp.Vsix
                 var at = FirstSourceLocation(type);
                 // Unwrap is applied to both sides so a generic containing type still matches the
                 // definition stored in the counts.
-                bool isInner = enclosing.ContainingType != null &&
+                bool isContainingType = enclosing.ContainingType != null &&
                                SymbolEqualityComparer.Default.Equals(type, Unwrap(enclosing.ContainingType));
 
                 w.BeginObject()
                  .Prop("display", type.ToDisplayString())
                  .Prop("kind", KindOf(type))
-                 .Prop("isContainingType", isInner)
+                 .Prop("isContainingType", isContainingType)
                  .Prop("isFromMetadata", at == null)
                  .Prop("filePath", at == null ? null : at.Value.Path)
                  .Prop("line", at == null ? null : (int?)(at.Value.StartLinePosition.Line + 1))
@@ -427,7 +427,7 @@ namespace VsClaudeMcp.Vsix
 
                     // Private and internal members are listed only for the type that contains the
                     // position, where the code can reach them.
-                    var members = VisibleMembers(named, isInner).ToList();
+                    var members = VisibleMembers(named, isContainingType).ToList();
                     var shownMembers = maxMembers > 0 && members.Count > maxMembers
                         ? members.GetRange(0, maxMembers)
                         : members;

@@ -112,7 +112,7 @@ namespace VsClaudeMcp.Vsix
                 }
 
                 string applyError = null;
-                var applyCount = 0;
+                var openInEditor = 0;
 
                 if (!preview && changes.Count > 0 && openFiles)
                 {
@@ -141,7 +141,7 @@ namespace VsClaudeMcp.Vsix
                             // This is counted before the apply because only files open in an
                             // editor buffer are covered by the undo context. The undoHint below
                             // compares this count with changes.Count.
-                            applyCount = CountOpenInEditor(changes);
+                            openInEditor = CountOpenInEditor(changes);
 
                             var undoOpened = false;
                             try
@@ -220,14 +220,14 @@ namespace VsClaudeMcp.Vsix
                     .Prop("preview", preview)
                     .Prop("applied", applied)
                     .Prop("saved", applied && save)
-                    .Prop("filesOpenInEditor", applied ? applyCount : (int?)null)
+                    .Prop("filesOpenInEditor", applied ? openInEditor : (int?)null)
                     .Prop("openedForUndo", openFiles)
                     .Prop("undoHint", applied
-                        ? (applyCount == changes.Count
+                        ? (openInEditor == changes.Count
                             ? "All changed files were open in the editor, so one Ctrl+Z in Visual Studio reverts the entire rename."
-                            : (changes.Count - applyCount) + " of " + changes.Count
+                            : (changes.Count - openInEditor) + " of " + changes.Count
                               + " changed files were not open in the editor. Their edits were written straight to disk and are NOT covered by Visual Studio's undo; only the "
-                              + applyCount + " open one(s) can be reverted with Ctrl+Z. Use source control to review or revert the rest.")
+                              + openInEditor + " open one(s) can be reverted with Ctrl+Z. Use source control to review or revert the rest.")
                         : null)
                     .Prop("renameInComments", inComments)
                     .Prop("renameInStrings", inStrings)

@@ -25,20 +25,19 @@ namespace VsClaudeMcp.Vsix
     /// <summary>A position-anchored Roslyn code fix, refactoring or rename.</summary>
     internal sealed partial class RoslynTools
     {
-        // Budget for the refactoring sweep (C005). The refactoring-only providers
+        // Budget for the refactoring sweep. The refactoring-only providers
         // take longer than the analyzer ceiling, so a tighter budget cancelled the
         // sweep after only a few providers. How far the sweep got is reported in
         // the response, so a caller who needs certainty can ask for more time
         // instead of inferring it from the small print.
         private const int DefaultRefactoringBudgetMs = 6000;
-        // Guarded by _providerGate (C012 DATA_RACE_SUSPECT). get_code_fixes and
-        // apply_code_fix may run concurrently, so the lazy caches must be filled under
-        // the lock.
+        // Guarded by _providerGate. A listing and an applying apply_code_fix may run
+        // concurrently, so the lazy caches must be filled under the lock.
         private readonly object _providerGate = new object();
         private List<CodeFixProvider> _fixProviders;
         private List<CodeRefactoringProvider> _refactoringProviders;
         // ViewTools is attached after construction. Kept off the constructor so
-        // the existing wiring needed no change.  C075.
+        // the existing wiring needed no change.
 
         private readonly VisualStudioWorkspace _workspace;
         private readonly JoinableTaskFactory _jtf;
@@ -493,9 +492,9 @@ namespace VsClaudeMcp.Vsix
                 return exact;
             }
 
-            // Index, as reported by get_code_fixes.
+            // Index, as reported by the listing call.
             int index;
-            // The index refers to the candidate list as planned; it matches get_code_fixes only if
+            // The index refers to the candidate list as planned; it matches the listing call only if
             // planning yields the same list on both calls.
             if (int.TryParse(wanted, out index) && index >= 0 && index < candidates.Count)
             {
@@ -510,8 +509,8 @@ namespace VsClaudeMcp.Vsix
 
         private List<CodeFixProvider> FixProviders()
         {
-            // Called from both GetCodeFixesAsync and ApplyCodeFixAsync, which the pipe
-            // can overlap, so fill the cache under the lock (C012 DATA_RACE_SUSPECT).
+            // Called from listing and applying ApplyCodeFixAsync calls, which the pipe
+            // can overlap, so fill the cache under the lock.
             lock (_providerGate)
             {
                 // The first successful or failed enumeration is cached for the object's lifetime;
@@ -524,7 +523,7 @@ namespace VsClaudeMcp.Vsix
                 // Discovered rather than hand-listed, so a provider added by an installed
                 // analyzer or by Visual Studio itself is picked up without a rebuild.
                 // MEF composition is CPU-heavy on a cold cache (~10-17 s), so it must not run
-                // on the UI thread (C060); the request already hops to the thread pool.
+                // on the UI thread; the request already hops to the thread pool.
                 try
                 {
                     // _components may be null from the constructor; the NullReferenceException
@@ -700,7 +699,7 @@ namespace VsClaudeMcp.Vsix
 
             return w.EndObject().ToString();
         }
-        /// <summary>View plumbing, attached by BridgePackage after construction.  C075.</summary>
+        /// <summary>View plumbing, attached by VsClaudeMcpPackage after construction.</summary>
         internal ViewTools Views { get; set; }
     }
 }
