@@ -42,7 +42,7 @@ namespace VsClaudeMcp.Vsix
 
         public void Start()
         {
-            BridgeLog.Write($@"Bridge starting on pipe \\.\pipe\{_pipeName} (protocol v{1})");
+            BridgeLog.Write($@"Bridge starting on pipe \\.\pipe\{_pipeName} (protocol v{BridgeProtocol.Version})");
             // Runs off the calling thread so Start returns at once; the loop ends only when
             // Dispose cancels the token.
             Task.Run(() => ListenLoopAsync(_cts.Token)).Forget();
@@ -174,11 +174,11 @@ namespace VsClaudeMcp.Vsix
                 return BridgeResponse.Failed(null, "Malformed bridge request: " + ex.Message);
             }
 
-            // Only protocol version 1 is accepted; any other version gets a mismatch reply echoing
-            // what the caller sent.
-            if (request.Protocol != 1)
+            // Only this protocol version is accepted; any other version gets a mismatch reply
+            // echoing what the caller sent.
+            if (request.Protocol != BridgeProtocol.Version)
             {
-                BridgeLog.Write($"Protocol mismatch: caller sent v{request.Protocol}, extension speaks v{1}");
+                BridgeLog.Write($"Protocol mismatch: caller sent v{request.Protocol}, extension speaks v{BridgeProtocol.Version}");
                 return BridgeResponse.Mismatch(request.RequestId, request.Protocol);
             }
 

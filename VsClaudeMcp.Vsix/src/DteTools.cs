@@ -70,7 +70,7 @@ namespace VsClaudeMcp.Vsix {
       return new JsonWriter()
         .BeginObject()
           .Prop("success", true)
-          .Prop("protocolVersion", 1)
+          .Prop("protocolVersion", BridgeProtocol.Version)
           .Prop("extensionVersion", asm.Version?.ToString(3))
           .Prop("pipeName", BridgeProtocol.PipeName(CurrentProcessId()))
           .Prop("vsProcessId", CurrentProcessId())
