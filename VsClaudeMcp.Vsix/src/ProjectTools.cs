@@ -19,12 +19,12 @@ using NuGet.VisualStudio.Contracts;
 using VSLangProj;
 using VSLangProj80;
 using VSLangProj110;
-using JobJson = VsClaudeMcp.Contracts.JsonWriter;
+using VsClaudeMcp.Contracts;
 
 namespace VsClaudeMcp.Vsix
 {
     /// <summary>
-    /// project_info: a project's resolved facts - configurations, the MSBuild properties,
+    /// get_project_info: a project's resolved facts - configurations, the MSBuild properties,
     /// references and packages.
     /// </summary>
     /// <remarks>
@@ -81,14 +81,14 @@ namespace VsClaudeMcp.Vsix
             {
                 // A null argument string counts as an empty object. The call then lists projects
                 // instead of failing.
-                args = VsClaudeMcp.Contracts.JsonScanner.ReadObject(argumentsJson ?? "{}");
+                args = JsonScanner.ReadObject(argumentsJson ?? "{}");
             }
             catch (FormatException ex)
             {
                 return Failure("Could not read the arguments: " + ex.Message);
             }
 
-            string wanted = VsClaudeMcp.Contracts.JsonScanner.Get(args, "project");
+            string wanted = JsonScanner.Get(args, "project");
             if (string.IsNullOrWhiteSpace(wanted))
             {
                 // The solution listing reads EnvDTE, so it must run on the UI thread.
@@ -117,10 +117,10 @@ namespace VsClaudeMcp.Vsix
         {
             var sw = Stopwatch.StartNew();
 
-            List<string> extraProperties = ReadNames(VsClaudeMcp.Contracts.JsonScanner.GetRaw(args, "properties"));
+            List<string> extraProperties = ReadNames(JsonScanner.GetRaw(args, "properties"));
             // Only the literal "true", in any case, turns this on. Any other value, including "1",
             // leaves transitive packages as a count only.
-            bool includeTransitive = string.Equals(VsClaudeMcp.Contracts.JsonScanner.Get(args, "include_transitive"), "true", StringComparison.OrdinalIgnoreCase);
+            bool includeTransitive = string.Equals(JsonScanner.Get(args, "include_transitive"), "true", StringComparison.OrdinalIgnoreCase);
 
             ProjectLookup lookup = await FindProjectAsync(wanted, ct);
             if (lookup.FailureJson != null)
@@ -996,7 +996,7 @@ namespace VsClaudeMcp.Vsix
 
         private static string Write(ProjectSnapshot s, PackageAnswer packages, bool includeTransitive, long durationMs)
         {
-            JobJson w = new JobJson();
+            JsonWriter w = new JsonWriter();
             w.BeginObject().Prop("success", true);
 
             // The "B" format with upper case gives braces, as in
@@ -1215,7 +1215,7 @@ namespace VsClaudeMcp.Vsix
             return packageIds.Contains(file);
         }
 
-        private static void WriteReferences(JobJson w, string name, List<ReferenceInfo> list, bool includeVersion)
+        private static void WriteReferences(JsonWriter w, string name, List<ReferenceInfo> list, bool includeVersion)
         {
             w.Name(name).BeginArray();
             // References are sorted by name, ignoring case. Null names sort first.
@@ -1234,7 +1234,7 @@ namespace VsClaudeMcp.Vsix
             w.EndArray();
         }
 
-        private static void WritePackage(JobJson w, NuGetInstalledPackage p)
+        private static void WritePackage(JsonWriter w, NuGetInstalledPackage p)
         {
             w.BeginObject().Prop("id", p.Id).Prop("requested", p.RequestedRange).Prop("resolved", p.Version).EndObject();
         }
@@ -1275,7 +1275,7 @@ namespace VsClaudeMcp.Vsix
 
         private static string Failure(string message, List<string> candidates = null)
         {
-            JobJson w = new JobJson();
+            JsonWriter w = new JsonWriter();
             w.BeginObject().Prop("success", false).Prop("error", message);
             // The candidates key is written only when there is at least one candidate.
             if (candidates != null && candidates.Count > 0)

@@ -14,7 +14,6 @@ using Microsoft.VisualStudio.Threading;
 using Microsoft.Win32;
 using VSLangProj;
 using VsClaudeMcp.Contracts;
-using IO = VsClaudeMcp.Contracts.JsonScanner;
 using Task = System.Threading.Tasks.Task;
 
 namespace VsClaudeMcp.Vsix
@@ -45,12 +44,12 @@ namespace VsClaudeMcp.Vsix
         public async Task<string> ProjectReferencesAsync(string argumentsJson, CancellationToken ct)
         {
             var args = ReadArgs(argumentsJson);
-            var project = Trimmed(IO.Get(args, "project"));
-            var action = (Trimmed(IO.Get(args, "action")) ?? "").ToLowerInvariant();
-            var referenceProject = Trimmed(IO.Get(args, "reference_project"));
-            var assembly = Trimmed(IO.Get(args, "assembly"));
-            var com = Trimmed(IO.Get(args, "com"));
-            var comVersion = Trimmed(IO.Get(args, "com_version"));
+            var project = Trimmed(JsonScanner.Get(args, "project"));
+            var action = (Trimmed(JsonScanner.Get(args, "action")) ?? "").ToLowerInvariant();
+            var referenceProject = Trimmed(JsonScanner.Get(args, "reference_project"));
+            var assembly = Trimmed(JsonScanner.Get(args, "assembly"));
+            var com = Trimmed(JsonScanner.Get(args, "com"));
+            var comVersion = Trimmed(JsonScanner.Get(args, "com_version"));
 
             if (project == null) return Failure("project is required.");
             if (action != "add" && action != "remove") return Failure("action must be add or remove.");
@@ -260,7 +259,7 @@ namespace VsClaudeMcp.Vsix
         {
             error = null;
             // {GUID} or {GUID}\Major.Minor or {GUID}\Major.Minor\Lcid, as
-            // project_info reports an existing reference's identity.
+            // get_project_info reports an existing reference's identity.
             var parts = com.Split('\\');
             Guid typeLib;
             // Only the GUID part has to parse; the version and LCID parts are optional.
@@ -430,7 +429,7 @@ namespace VsClaudeMcp.Vsix
         {
             var args = ReadArgs(argumentsJson);
             // Any other action, or none, falls through to the failure.
-            switch ((Trimmed(IO.Get(args, "action")) ?? "").ToLowerInvariant())
+            switch ((Trimmed(JsonScanner.Get(args, "action")) ?? "").ToLowerInvariant())
             {
                 case "add": return await AddToSolutionAsync(args, ct);
                 case "remove": return await RemoveFromSolutionAsync(args, ct);
@@ -440,8 +439,8 @@ namespace VsClaudeMcp.Vsix
 
         private async Task<string> AddToSolutionAsync(Dictionary<string, string> args, CancellationToken ct)
         {
-            var path = Trimmed(IO.Get(args, "path"));
-            var folderName = Trimmed(IO.Get(args, "solution_folder"));
+            var path = Trimmed(JsonScanner.Get(args, "path"));
+            var folderName = Trimmed(JsonScanner.Get(args, "solution_folder"));
             if (path == null) return Failure("path (an existing project file) is required for add.");
 
             string fullPath;
@@ -504,7 +503,7 @@ namespace VsClaudeMcp.Vsix
 
         private async Task<string> RemoveFromSolutionAsync(Dictionary<string, string> args, CancellationToken ct)
         {
-            var project = Trimmed(IO.Get(args, "project"));
+            var project = Trimmed(JsonScanner.Get(args, "project"));
             if (project == null) return Failure("project is required for remove.");
 
             var found = await _projects.FindProjectAsync(project, ct);
@@ -687,7 +686,7 @@ namespace VsClaudeMcp.Vsix
         {
             // Null input is read as an empty object; malformed JSON gives no arguments, so the
             // required-argument checks report it.
-            try { return VsClaudeMcp.Contracts.JsonScanner.ReadObject(argumentsJson ?? "{}"); }
+            try { return JsonScanner.ReadObject(argumentsJson ?? "{}"); }
             catch (FormatException) { return new Dictionary<string, string>(); }
         }
 
