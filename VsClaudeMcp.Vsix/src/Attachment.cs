@@ -46,7 +46,7 @@ namespace VsClaudeMcp.Vsix
 
             try
             {
-                if (!System.IO.File.Exists(path))
+                if (!File.Exists(path))
                 {
                     return null;
                 }
@@ -57,9 +57,9 @@ namespace VsClaudeMcp.Vsix
                 {
                     return new Attachment
                     {
-                        DisplayName = System.IO.Path.GetFileName(path),
-                        FilePath = System.IO.Path.GetFullPath(path),
-                        ApproximateBytes = (int)Math.Min(int.MaxValue, new System.IO.FileInfo(path).Length),
+                        DisplayName = Path.GetFileName(path),
+                        FilePath = Path.GetFullPath(path),
+                        ApproximateBytes = (int)Math.Min(int.MaxValue, new FileInfo(path).Length),
                     };
                 }
 
@@ -68,18 +68,18 @@ namespace VsClaudeMcp.Vsix
                 // OnLoad reads the whole file during EndInit so the file is not held open
                 // afterwards.
                 decoder.CacheOption = BitmapCacheOption.OnLoad;
-                decoder.UriSource = new Uri(System.IO.Path.GetFullPath(path));
+                decoder.UriSource = new Uri(Path.GetFullPath(path));
                 decoder.EndInit();
                 // Freezing makes the bitmap usable from other threads and fixes its contents.
                 decoder.Freeze();
 
-                var image = FromBitmap(decoder, System.IO.Path.GetFileName(path));
+                var image = FromBitmap(decoder, Path.GetFileName(path));
                 // An image that cannot be encoded still attaches by path, with no media type, so
                 // IsImage is false.
                 if (image == null)
                 {
                     // Encoding failed; fall back to referencing the file by path.
-                    image = new Attachment { DisplayName = System.IO.Path.GetFileName(path), FilePath = System.IO.Path.GetFullPath(path) };
+                    image = new Attachment { DisplayName = Path.GetFileName(path), FilePath = Path.GetFullPath(path) };
                 }
                 return image;
             }
@@ -112,7 +112,7 @@ namespace VsClaudeMcp.Vsix
                 var encoder = new PngBitmapEncoder();
                 encoder.Frames.Add(BitmapFrame.Create(frame));
 
-                using (var ms = new System.IO.MemoryStream())
+                using (var ms = new MemoryStream())
                 {
                     encoder.Save(ms);
                     var bytes = ms.ToArray();

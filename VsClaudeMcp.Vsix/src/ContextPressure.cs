@@ -29,8 +29,8 @@ namespace VsClaudeMcp.Vsix {
             cp.Exact = state != null && state.Enforced && state.Threshold > 0;
             cp.Trigger = cp.Exact ? state.Threshold : usage.ContextWindow;
             // Example: 150000 used against a 200000 trigger gives 0.75, which is level 1.
-            double over = (double)usage.TokensUsed / cp.Trigger;
-            cp.Level = over >= NearlyFull ? 2 : over >= Filling ? 1 : 0;
+            double ratio = (double)usage.TokensUsed / cp.Trigger;
+            cp.Level = ratio >= NearlyFull ? 2 : ratio >= Filling ? 1 : 0;
             // Clamped at zero, so usage beyond the trigger never reports negative headroom.
             cp.TokensLeft = Math.Max(0, cp.Trigger - usage.TokensUsed);
             return cp;

@@ -376,14 +376,14 @@ internal sealed class DebugTools
 
         await _jtf.SwitchToMainThreadAsync(ct);
         var after = StartupProjects();
-        var first = new JsonWriter().BeginObject().Prop("success", true)
+        var w = new JsonWriter().BeginObject().Prop("success", true)
             .Prop("project", project).Prop("uniqueName", result.UniqueName);
-        WriteStrings(first, "previousStartupProjects", previous);
-        WriteStrings(first, "startupProjects", after);
+        WriteStrings(w, "previousStartupProjects", previous);
+        WriteStrings(w, "startupProjects", after);
         // The lists are compared as joined text in order, so the same projects in a different
         // order count as changed.
-        first.Prop("unchanged", string.Join("|", previous) == string.Join("|", after));
-        return Finish(first);
+        w.Prop("unchanged", string.Join("|", previous) == string.Join("|", after));
+        return Finish(w);
     }
 
     /// <summary>Resolves <paramref name="project"/> and makes it the solution's startup project.</summary>
@@ -540,7 +540,7 @@ internal sealed class DebugTools
     {
         ThreadHelper.ThrowIfNotOnUIThread(nameof(ListBreakpoints));
         var w = new JsonWriter().BeginObject().Prop("success", true);
-        var items = new System.Collections.Generic.List<Action<JsonWriter>>();
+        var items = new List<Action<JsonWriter>>();
         try
         {
             foreach (EnvDTE.Breakpoint bp in _dte.Debugger.Breakpoints)
@@ -587,7 +587,7 @@ internal sealed class DebugTools
         try { threadId = thread.ID; } catch { /* racing VS shutdown */ }
         try { threadName = thread.Name; } catch { /* unnamed thread */ }
 
-        var frames = new System.Collections.Generic.List<Action<JsonWriter>>();
+        var frames = new List<Action<JsonWriter>>();
         var placeholders = new List<string>();            // [External Code] / [Frames below may be incorrect] ...
         int scanned = 0;                                  // raw rows examined, real or not
         try
@@ -1040,7 +1040,7 @@ internal sealed class DebugTools
 
         // A thread_id of 0 or a missing one means list only, with no switch.
         int wantId = JsonScanner.GetInt(args, "thread_id", 0);
-        string switchError = null;
+        string switchNote = null;
         int? previousThreadId = null;
         if (wantId != 0)
         {
@@ -1066,7 +1066,7 @@ internal sealed class DebugTools
             // follow it.
             try { _dte.Debugger.CurrentThread = target; }
             catch (Exception ex) { return Simple($"Could not switch to thread {wantId}: {ex.Message}"); }
-            switchError = $"Thread {wantId} is now current: get_call_stack, get_locals and get_debug_variable read it.";
+            switchNote = $"Thread {wantId} is now current: get_call_stack, get_locals and get_debug_variable read it.";
         }
 
         int? currentId = null;
@@ -1078,7 +1078,7 @@ internal sealed class DebugTools
         try { programName = program.Name; } catch { /* not started */ }
         w.Prop("program", programName).Prop("currentThreadId", currentId);
         if (previousThreadId.HasValue) w.Prop("switchedFromThreadId", previousThreadId.Value);
-        if (switchError != null) w.Prop("note", switchError);
+        if (switchNote != null) w.Prop("note", switchNote);
 
         int count = 0;
         w.Name("threads").BeginArray();

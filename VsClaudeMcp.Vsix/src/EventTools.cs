@@ -75,7 +75,7 @@ namespace VsClaudeMcp.Vsix
         /// <summary>
         /// A debugger session's semantic endpoint: block until the debuggee reaches break mode
         /// (breakpoint, exception, or explicit <c>debug_break</c>), returning the same state
-        /// snapshot <c>debug_state</c> would give. <c>get_events</c>/<c>wait_for_event</c>
+        /// snapshot <c>get_debug_state</c> would give. <c>get_events</c>/<c>wait_for_event</c>
         /// already carry raw debugger chatter (start, stop, design change) on the "debugger"
         /// category; this is the higher-level form an agent driving a run actually wants --
         /// "resume this and tell me what happened next," not "give me a stream of low-level state

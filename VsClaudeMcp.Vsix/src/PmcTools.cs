@@ -527,7 +527,7 @@ namespace VsClaudeMcp.Vsix
             DateTime changedAt = DateTime.UtcNow;
             // The 5 s cap means continuous output is read part-way rather than waited on
             // indefinitely. A command that prints every 300 ms is read after 5 s.
-            DateTime give = DateTime.UtcNow.AddSeconds(5);
+            DateTime giveUp = DateTime.UtcNow.AddSeconds(5);
             while (true)
             {
                 await _jtf.SwitchToMainThreadAsync(ct);
@@ -540,7 +540,7 @@ namespace VsClaudeMcp.Vsix
                     changedAt = DateTime.UtcNow;
                 }
                 else if ((DateTime.UtcNow - changedAt).TotalMilliseconds >= 400 ||
-                         DateTime.UtcNow >= give)
+                         DateTime.UtcNow >= giveUp)
                 {
                     // If the console was cleared and is now shorter than `from`, this returns an
                     // empty string instead of throwing.

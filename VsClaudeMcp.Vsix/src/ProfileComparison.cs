@@ -144,20 +144,20 @@ namespace VsClaudeMcp.Vsix
             {
                 Samples b;
                 beforeMethods.TryGetValue(name, out b);
-                Samples a2;
-                afterMethods.TryGetValue(name, out a2);
+                Samples a;
+                afterMethods.TryGetValue(name, out a);
 
                 // When the method exists on both sides, its module, name and framework flag come
                 // from the after side.
                 var change = new MethodChange
                 {
-                    Module = (a2 ?? b).Module,
-                    Method = (a2 ?? b).Method,
-                    IsFramework = (a2 ?? b).IsFramework,
+                    Module = (a ?? b).Module,
+                    Method = (a ?? b).Method,
+                    IsFramework = (a ?? b).IsFramework,
                     BeforeMs = b == null ? 0 : Median(b.SelfMs),
-                    AfterMs = a2 == null ? 0 : Median(a2.SelfMs),
+                    AfterMs = a == null ? 0 : Median(a.SelfMs),
                     BeforeSpreadMs = b == null ? 0 : Spread(b.SelfMs),
-                    AfterSpreadMs = a2 == null ? 0 : Spread(a2.SelfMs)
+                    AfterSpreadMs = a == null ? 0 : Spread(a.SelfMs)
                 };
                 // Share is self time over the median wall time of that side. For example, 40ms
                 // against 800ms gives 0.05. A zero wall median gives 0 and not a division by zero.
@@ -165,7 +165,7 @@ namespace VsClaudeMcp.Vsix
                 change.AfterShare = result.AfterWallMs > 0 ? change.AfterMs / result.AfterWallMs : 0;
 
                 if (b == null) change.Kind = "appeared";
-                else if (a2 == null) change.Kind = "disappeared";
+                else if (a == null) change.Kind = "disappeared";
                 else change.Kind = change.ShareDelta >= 0 ? "grew" : "shrank";
 
                 // The floor applies to every kind, including 'appeared' and 'disappeared'. A

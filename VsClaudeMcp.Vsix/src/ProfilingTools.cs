@@ -35,7 +35,7 @@ namespace VsClaudeMcp.Vsix
 
     internal sealed class ProfileReading
     {
-        public System.Collections.Generic.List<ProfileMethod> Methods { get; set; }
+        public List<ProfileMethod> Methods { get; set; }
         public double WallMs { get; set; }
         public int EventCount { get; set; }
         public int ThreadCount { get; set; }

@@ -128,8 +128,7 @@ namespace VsClaudeMcp.Vsix
       }
 
       bool timedOut;
-      string reply = CallWithTimeout(toolName, argumentsJson, DefaultTimeoutMs, out timedOut, ct);
-      return reply;
+      return CallWithTimeout(toolName, argumentsJson, DefaultTimeoutMs, out timedOut, ct);
     }
 
     private string CallWithTimeout(string toolName, string argumentsJson, int timeoutMs, out bool timedOut, CancellationToken ct = default(CancellationToken))
