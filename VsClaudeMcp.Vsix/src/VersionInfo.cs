@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Diagnostics;
 using System.Reflection;
+using VsClaudeMcp.Contracts;
 
 namespace VsClaudeMcp.Vsix
 {
@@ -10,8 +11,6 @@ namespace VsClaudeMcp.Vsix
     // beats an exception.
     internal static class VersionInfo
     {
-        const int Generation = 1;   // the bridge protocol's number
-
         public static string Extension
         {
             get
@@ -57,7 +56,7 @@ namespace VsClaudeMcp.Vsix
             }
         }
 
-        public static string Protocol => "v" + Generation;
+        public static string Protocol => "v" + BridgeProtocol.Version;
 
         public static string VisualStudio
         {

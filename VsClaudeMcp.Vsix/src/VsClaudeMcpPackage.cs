@@ -358,7 +358,7 @@ namespace VsClaudeMcp.Vsix
             // For example: "Bridge listening  |  pipe <name>  |  protocol v1  |  42 tools in
             // process".
             return (_server != null ? "Bridge listening" : "Bridge not started")
-                + "  |  pipe " + pipe + "  |  protocol v" + 1 + "  |  " + count + " tools in process";
+                + "  |  pipe " + pipe + "  |  protocol v" + BridgeProtocol.Version + "  |  " + count + " tools in process";
         }
 
         /// <summary>Opens the status window and binds it to the bridge.</summary>
@@ -408,7 +408,7 @@ namespace VsClaudeMcp.Vsix
         /// </summary>
         private string SolutionDirectory()
         {
-            ThreadHelper.ThrowIfNotOnUIThread("BindWindow");
+            ThreadHelper.ThrowIfNotOnUIThread("SolutionDirectory");
             try
             {
                 var dte = GetService(typeof(SDTE)) as DTE2;
@@ -422,7 +422,7 @@ namespace VsClaudeMcp.Vsix
 
         private string SolutionNameWithoutExtension()
         {
-            ThreadHelper.ThrowIfNotOnUIThread("BindWindow");
+            ThreadHelper.ThrowIfNotOnUIThread("SolutionNameWithoutExtension");
             try
             {
                 var dte = GetService(typeof(SDTE)) as DTE2;
