@@ -123,28 +123,28 @@ namespace VsClaudeMcp.Vsix
             {
                 _textSize.Items.Add(size);
             }
-            _textSize.SelectionChanged += new SelectionChangedEventHandler((s, e) =>
+            _textSize.SelectionChanged += (s, e) =>
             {
                 if (!_syncing && _textSize.SelectedItem is double)
                 {
                     PanelFont.Set((double)_textSize.SelectedItem);
                 }
-            });
+            };
 
-            _done.Click += new RoutedEventHandler((s, e) => { if (DoneClicked != null) { DoneClicked(); } });
-            Loaded += new RoutedEventHandler((s, e) =>
+            _done.Click += (s, e) => { if (DoneClicked != null) { DoneClicked(); } };
+            Loaded += (s, e) =>
             {
                 // Removing before adding keeps one subscription when the view is loaded again
                 // after being unloaded, as happens when the panel switches pages.
-                PanelFont.Changed -= new EventHandler(OnFontChanged);
-                PanelFont.Changed += new EventHandler(OnFontChanged);
-            });
-            Unloaded += new RoutedEventHandler((s, e) =>
+                PanelFont.Changed -= OnFontChanged;
+                PanelFont.Changed += OnFontChanged;
+            };
+            Unloaded += (s, e) =>
             {
                 // Unsubscribing on unload stops the static PanelFont event from keeping this view
                 // alive and updating it while hidden.
-                PanelFont.Changed -= new EventHandler(OnFontChanged);
-            });
+                PanelFont.Changed -= OnFontChanged;
+            };
         }
 
         private void OnFontChanged(object sender, EventArgs e)
@@ -291,7 +291,7 @@ namespace VsClaudeMcp.Vsix
         {
             var button = new Button { Content = text, ToolTip = tooltip, Padding = new Thickness(8, 1, 8, 1), Margin = new Thickness(0, 0, 6, 0) };
             VsTheme.ThemeButton(button);
-            button.Click += new RoutedEventHandler((s, e) => click());
+            button.Click += (s, e) => click();
             return button;
         }
 
@@ -308,7 +308,7 @@ namespace VsClaudeMcp.Vsix
         {
             // Only Checked is handled: in one group, unchecking one radio always comes with
             // checking another, which does the saving.
-            radio.Checked += new RoutedEventHandler((s, e) => { if (!_syncing) { apply(); } });
+            radio.Checked += (s, e) => { if (!_syncing) { apply(); } };
         }
 
         // Selects the current text size, adding it to the choices when it isn't one of them.
@@ -388,12 +388,12 @@ namespace VsClaudeMcp.Vsix
                 ToolTip = "Opens the report form on https://issues.example/ with these versions filled in.",
             };
             VsTheme.ThemeButton(report);
-            report.Click += new RoutedEventHandler((s, e) => LicenceView.Open(VersionInfo.ReportIssueUrl));
+            report.Click += (s, e) => LicenceView.Open(VersionInfo.ReportIssueUrl);
             buttons.Children.Add(report);
 
             var copy = new Button { Content = "Copy versions", Padding = new Thickness(10, 2, 10, 2), Margin = new Thickness(0, 0, 6, 4) };
             VsTheme.ThemeButton(copy);
-            copy.Click += new RoutedEventHandler((s, e) => MarkdownText.TrySetClipboard(VersionInfo.Summary));
+            copy.Click += (s, e) => MarkdownText.TrySetClipboard(VersionInfo.Summary);
             buttons.Children.Add(copy);
 
             panel.Children.Add(buttons);
