@@ -1,8 +1,4 @@
 #nullable enable
-using System.Windows;
-using System.Windows.Controls;
-using Microsoft.VisualStudio.PlatformUI;
-
 namespace VsClaudeMcp.Vsix
 {
     // `claude auth status` - who is signed in, by what method, on what plan.

@@ -993,16 +993,16 @@ namespace VsClaudeMcp.Vsix
             var blocks = content as JArray;
             if (blocks == null) return null;
 
-            var sb = new List<string>();
+            var texts = new List<string>();
             foreach (var block in blocks)
             {
                 if ((string)block["type"] != "text") continue;
                 string t = (string)block["text"];
-                if (!string.IsNullOrWhiteSpace(t)) sb.Add(t);
+                if (!string.IsNullOrWhiteSpace(t)) texts.Add(t);
             }
             // Only non-blank text blocks are joined, with a blank line between them. Null means
             // there was no text at all.
-            return sb.Count == 0 ? null : string.Join(Environment.NewLine + Environment.NewLine, sb.ToArray());
+            return texts.Count == 0 ? null : string.Join(Environment.NewLine + Environment.NewLine, texts.ToArray());
         }
 
         /// <summary>
@@ -1360,15 +1360,15 @@ namespace VsClaudeMcp.Vsix
             // An object that is not an array is kept as compact JSON rather than dropped.
             if (blocks == null) return content.ToString(Formatting.None);
 
-            var sb = new List<string>();
+            var parts = new List<string>();
             foreach (var block in blocks)
             {
                 string text = (string)block["text"];
                 // Blocks without text, such as images or tool_reference, are kept as compact JSON,
                 // which is what the tool_reference test in PublishToolResult relies on.
-                sb.Add(text ?? block.ToString(Formatting.None));
+                parts.Add(text ?? block.ToString(Formatting.None));
             }
-            return string.Join("\n", sb.ToArray());
+            return string.Join("\n", parts.ToArray());
         }
 
         // The tool's own reply, condensed to one line. The tools in this bridge
@@ -2038,7 +2038,7 @@ namespace VsClaudeMcp.Vsix
             // as compact JSON.
             var blocks = response as JArray ?? (response as JObject)?["content"] as JArray;
             if (blocks == null) return response.ToString(Formatting.None);
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             // Blocks without text add nothing. Block texts are joined with no separator.
             foreach (var block in blocks) sb.Append((string)block["text"]);
             return sb.ToString();
