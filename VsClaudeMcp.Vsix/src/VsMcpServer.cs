@@ -46,7 +46,7 @@ namespace VsClaudeMcp.Vsix
             _jtf = jtf;
         }
 
-        /// <summary>Responds on the calling thread, except for tools/call (see ToolsCallAsync).</summary>
+        /// <summary>Responds on the calling thread, except for tools/call (see ToolsCall).</summary>
         public void Handle(JObject request, Action<JObject> respond)
         {
             var method = (string)request["method"];
@@ -72,7 +72,7 @@ namespace VsClaudeMcp.Vsix
 
                     case "tools/call":
                         // Responds later, from another thread; the handler returns at once.
-                        ToolsCallAsync(id, request, respond);
+                        ToolsCall(id, request, respond);
                         return;
 
                     case "prompts/list":
@@ -189,7 +189,7 @@ namespace VsClaudeMcp.Vsix
         /// dotnet -proxy otherwise. Runs off the VS main thread unless the handler
         /// requires the UI thread: a Roslyn build can take minutes.
         /// </summary>
-        private void ToolsCallAsync(JToken id, JObject request, Action<JObject> respond)
+        private void ToolsCall(JToken id, JObject request, Action<JObject> respond)
         {
             var name = (string)request["params"]?["name"];
 
