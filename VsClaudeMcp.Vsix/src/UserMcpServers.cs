@@ -73,7 +73,7 @@ namespace VsClaudeMcp.Vsix
                 // settings.
                 var path = Path.Combine(Path.GetTempPath(), "vs-claude-mcp-settings-" + Guid.NewGuid().ToString("N") + ".json");
                 File.WriteAllText(path, new JObject { ["deniedMcpServers"] = denied }.ToString());
-                BridgeLog.Write("mcp: denying " + denied.ToString(Newtonsoft.Json.Formatting.None) + (heldBack.Count > 0 ? " (" + heldBack.Count + " unapproved project server(s))" : ""));
+                BridgeLog.Write("mcp: denying " + denied.ToString(Formatting.None) + (heldBack.Count > 0 ? " (" + heldBack.Count + " unapproved project server(s))" : ""));
                 return path;
             }
             catch (Exception ex)
@@ -102,7 +102,7 @@ namespace VsClaudeMcp.Vsix
 
                 // Approving a name twice is a no-op and leaves the file untouched.
                 foreach (var existing in enabled)
-                    if (((JToken)existing).ToString() == name) return null;
+                    if (existing.ToString() == name) return null;
 
                 enabled.Add(name);
                 Directory.CreateDirectory(directory);
@@ -184,7 +184,7 @@ namespace VsClaudeMcp.Vsix
                     foreach (var arg in args)
                     {
                         // A variable may be substituted at connect time to anything at all.
-                        var argument = ((JToken)arg).ToString();
+                        var argument = arg.ToString();
                         // One variable anywhere drops the whole command line, not just that
                         // argument.
                         if (HasVariable(argument)) { clean = false; break; }
@@ -212,7 +212,7 @@ namespace VsClaudeMcp.Vsix
             {
                 var parts = new List<string> { command };
                 if (entry["args"] is JArray args)
-                    foreach (var arg in args) parts.Add(((JToken)arg).ToString());
+                    foreach (var arg in args) parts.Add(arg.ToString());
                 return string.Join(" ", parts);
             }
             var url = Text(entry["url"]);
@@ -238,7 +238,7 @@ namespace VsClaudeMcp.Vsix
 
             if (server.Value["args"] is JArray args)
                 foreach (var arg in args)
-                    if (((JToken)arg).ToString().IndexOf("VsClaudeMcp", StringComparison.OrdinalIgnoreCase) >= 0) return true;
+                    if (arg.ToString().IndexOf("VsClaudeMcp", StringComparison.OrdinalIgnoreCase) >= 0) return true;
 
             return false;
         }
@@ -288,7 +288,7 @@ namespace VsClaudeMcp.Vsix
                 if (names == null) return;
                 foreach (var name in names)
                 {
-                    var text = ((JToken)name).ToString();
+                    var text = name.ToString();
                     // Blank names are skipped so they can never approve or disable anything.
                     if (!string.IsNullOrEmpty(text)) into.Add(text);
                 }
