@@ -224,7 +224,7 @@ namespace VsClaudeMcp.Vsix
             }
             catch (ToolUnsupportedException ex)
             {
-                // In-process mirror of the backend's UnsupportedToolException: a miss is a
+                // In-process mirror of the server's unsupported answer: a miss is a
                 // miss either way, not an error with a stack trace attached.
                 await TaskScheduler.Default;
                 BridgeLog.Write(request.Tool + " declined in process: " + ex.Message);
