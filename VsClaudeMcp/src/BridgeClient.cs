@@ -12,9 +12,9 @@ namespace VsClaudeMcp;
 /// EnvDTE / IVsShellDebugger / IVsEditorAdaptersFactoryService are reachable),
 /// but Claude Code can only spawn an <i>external</i> MCP server. Thus:
 ///
-///   Claude Code --stdio--> VsClaudeMcp.exe --named pipe--> BridgeServer --EnvDTE--> devenv.exe
+///   Claude Code --stdio--> McpServer.exe --named pipe--> BridgeServer --EnvDTE--> devenv.exe
 ///
-/// VsClaudeMcp.exe forwards every incoming <c>tools/call</c> to the pipe whose
+/// McpServer.exe forwards every incoming <c>tools/call</c> to the pipe whose
 /// name embeds the resolved hosting devenv PID. The bridge executes immediately
 /// on its service thread and replies; there is no queue, no drain poll, and no
 /// background threads.
